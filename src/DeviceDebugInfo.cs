@@ -1,0 +1,23 @@
+using System;
+
+namespace TView
+{
+    public class DeviceDebugInfo : DeviceDownloadInfo
+    {
+        public bool Known;
+        public string Info;
+
+        public DeviceDebugInfo()
+            : base()
+        {
+            Known = false;
+            Info = null;
+        }
+
+        public override string ToString()
+        {
+            return "Known: " + Known.ToString() + Environment.NewLine +
+                "Info: " + Info.ToString().Replace("\n",Environment.NewLine);
+        }
+    }
+}

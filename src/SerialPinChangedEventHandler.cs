@@ -1,0 +1,7 @@
+namespace TView
+{
+    /// <summary>
+    /// Event handler type for serial pin change events.
+    /// </summary>
+    public delegate void SerialPinChangedEventHandler(object sender, SerialPinChangedEventArgs e);
+}
