@@ -5,6 +5,54 @@ using System.Linq;
 
 namespace TView {
     /// <summary>
+    /// Enumerate over the devices in the ChartData, in the order their first curves appear
+    /// </summary>
+    public class ChartDataTVEnumerator {
+        private ChartData _cd;
+
+        public ChartDataTVEnumerator(ChartData cd) {
+            this._cd = cd;
+        }
+
+        public IEnumerator GetEnumerator() {
+            List<int> tvids = new List<int>();
+            foreach (Curve c in this._cd.Curves)
+                if (!tvids.Contains(c.DeviceDataID))
+                    tvids.Add(c.DeviceDataID);
+
+            foreach (int tvid in tvids)
+                yield return new ChartDataSensorEnumerator(this._cd, tvid);
+        }
+    }
+
+    /// <summary>
+    /// Enumerate over the ports of one device in the ChartData
+    /// </summary>
+    public class ChartDataSensorEnumerator {
+        private ChartData _cd;
+        private int _tvid;
+
+        public ChartDataSensorEnumerator(ChartData cd, int tvid) {
+            this._cd = cd;
+            this._tvid = tvid;
+        }
+
+        public int TVID {
+            get { return this._tvid; }
+        }
+
+        public IEnumerator GetEnumerator() {
+            List<int> ports = new List<int>();
+            foreach (Curve c in this._cd.Curves)
+                if (c.DeviceDataID == this._tvid && !ports.Contains(c.Port))
+                    ports.Add(c.Port);
+
+            foreach (int port in ports)
+                yield return new ChartDataCurveEnumerator(this._cd, this._tvid, port);
+        }
+    }
+
+    /// <summary>
     /// Enumerate over a key group in the ChartData
     /// </summary>
     public class ChartDataCurveEnumerator {

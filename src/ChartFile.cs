@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Text;
 using System.Xml;
-using System.Deployment.Application;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
@@ -17,7 +16,7 @@ namespace TView
 	/// 
 	/// Encryption is AES 128-bit.
 	/// </summary>
-	public class ChartFile
+	public class txv
 	{
         /// <summary>
         /// File version format.  Different constants are populated into the Root XML element.
@@ -476,7 +475,7 @@ namespace TView
             return status;
 		}
 
-		public static List<string> LoadChart( ChartData chart, string filename, string sign_username, string sign_password )
+		public static List<string> read( ChartData chart, string filename, string sign_username, string sign_password )
 		{
 			return LoadChart( chart, filename, sign_username, sign_password, no_password );
 		}

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32.SafeHandles;
-using ZedGraph;
 using System.IO;
 
 namespace TView

@@ -65,6 +65,14 @@ namespace TView
             }
         }
 
+        public string[] GetTokens(int line)
+        {
+            lock (received)
+            {
+                return (string[])received[line].Clone();
+            }
+        }
+
         public string GetLine(int line)
         {
             lock (received)
@@ -152,7 +160,7 @@ namespace TView
         /// <summary>
         /// Wait until the next token is available from device, or the wait times out.
         /// </summary>
-        public string WaitForNextToken(int milliseconds)
+        public string WaitForNextToken(int milliseconds = 0)
         {
             while (true)
             {

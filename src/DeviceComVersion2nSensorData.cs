@@ -111,7 +111,7 @@ namespace TView
                 if (this.DeviceInfo == null)
                 {
                     DeviceComVersion2nDeviceInfo di = new DeviceComVersion2nDeviceInfo(Device, -1);
-                    this.DeviceInfo = di.Download(stream, cache);
+                    this.DeviceInfo = (DeviceInfo)di.Download(stream, cache);
                 }
 
                 if (Abort)
@@ -121,7 +121,7 @@ namespace TView
                 if (SensorInfo == null)
                 {
                     DeviceComVersion2nSensorInfo si = new DeviceComVersion2nSensorInfo(Device);
-                    SensorInfo = si.Download(stream, cache);
+                    SensorInfo = (DeviceSensorInfoList)si.Download(stream, cache);
                 }
 
                 // Subscribe only after the info downloads, which use the same stream and would

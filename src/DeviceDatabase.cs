@@ -20,6 +20,14 @@ namespace TView
             get { return (DeviceDataElementCollection)this["DeviceDatabase"]; }
             set { this["DeviceDatabase"] = value; }
         }
+
+        /// <summary>
+        /// Mono writes an unmodified section back empty; a full save keeps the devices.
+        /// </summary>
+        protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
+        {
+            return base.SerializeSection(parentElement, name, ConfigurationSaveMode.Full);
+        }
     }
 }
 

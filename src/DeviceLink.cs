@@ -210,6 +210,20 @@ namespace TView
 
         #region Methods
 
+        /// <summary>
+        /// A link is equal only to itself. ConfigurationElement compares properties, and a link
+        /// has none, so without this every link would equal every other.
+        /// </summary>
+        public override bool Equals(object compareTo)
+        {
+            return ReferenceEquals(this, compareTo);
+        }
+
+        public override int GetHashCode()
+        {
+            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+        }
+
         public DeviceLinkHandle GetHandle()
         {
             return new DeviceLinkHandle(this);

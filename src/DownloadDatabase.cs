@@ -252,8 +252,9 @@ namespace TView
                 if (Schedules[i].ID == ds.ID)
                 {
                     found = true;
-                    // Only the running thread is updated; the stored schedule and the file are
-                    // left as they were. Threads[i] may be null when its thread failed to start.
+                    // The edited schedule replaces the stored one and is saved below. Threads[i]
+                    // may be null when its thread failed to start.
+                    Schedules[i] = ds;
                     Threads[i].SetupSchedule(ds);
                     break;
                 }
@@ -261,6 +262,7 @@ namespace TView
             _schedule_mutex.ReleaseMutex();
             // Thrown after the mutex is released so a missing ID cannot leave it held.
             if (!found) throw new Exception("Tried to modify a schedule that didn't exist");
+            SaveConfiguration();
         }
 
         /// <summary>

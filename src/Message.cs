@@ -55,6 +55,7 @@ namespace TView
             Text = text;
             Caption = caption;
             Buttons = buttons;
+            HasButtons = true;
         }
 
         public Message(CompleteCallback callback, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
@@ -63,7 +64,9 @@ namespace TView
             Text = text;
             Caption = caption;
             Buttons = buttons;
+            HasButtons = true;
             Icon = icon;
+            HasIcon = true;
         }
 
         /// <summary>

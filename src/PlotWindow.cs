@@ -64,6 +64,11 @@ namespace TView
             DeviceDatabase.Instance.DeviceNamed += new DeviceDatabase.DeviceNamedEventHandler(DeviceNamedHandler);
             DeviceDatabase.Instance.DeviceRemoved += new DeviceDatabase.DeviceRemovedEventHandler(DeviceRemovedHandler);
             DeviceDatabase.Instance.DeviceRemoving += new DeviceDatabase.DeviceRemovedEventHandler(DeviceRemovingHandler);
+            // Devices found before this window subscribed are queued for naming too.
+            lock (_new_unnamed_device_queue)
+                foreach (DeviceData d in DeviceDatabase.Instance.Devices)
+                    if (d.Name == null && !_new_unnamed_device_queue.Contains(d))
+                        _new_unnamed_device_queue.Add(d);
 
             // Download start and finish refresh the scale controls and the download button for
             // whichever chart is selected.
@@ -71,8 +76,6 @@ namespace TView
             TViewDownloadActionList.Instance.Complete += new TViewDownloadActionList.CompleteDelegate(Instance_Complete);
 
             _download_schedule_manager = null;
-
-            _comm_diag = new CommunicationDiagnosticsWindow();
 
             _about = null;
 
@@ -281,7 +284,7 @@ namespace TView
 
                 deviceComboBox.Items.Add(d.Name);
                 _deviceComboBoxIDs.Add(d.ID);
-                if (d.ID == selected_device_data_id) index = i;
+                if (d.ID == selected_device_data_id) index = _deviceComboBoxIDs.Count - 1;
             }
 
             if ( deviceComboBox.Items.Count > 0 )
@@ -1146,7 +1149,7 @@ namespace TView
                     try
                     {
                         DownloadScheduleWindow scheduleWindow =
-                                new DownloadScheduleWindow(DownloadDatabase.Instance, _new_device_id);
+                                new DownloadScheduleWindow(DownloadDatabase.Instance, -1);
                         scheduleWindow.setDevice(_new_device_id);
                         scheduleWindow.selectAllSensors();
                         DeviceData dd = DeviceDatabase.Instance.Get(_new_device_id);
@@ -1659,7 +1662,7 @@ namespace TView
             dsw.Owner = this;
             dsw.FormClosed += new FormClosedEventHandler(deviceSelectionWindowClosed);
             this.Enabled = false;
-        } private CommunicationDiagnosticsWindow _comm_diag;
+        }
 
         private void EditCurveWindowClosed(object sender, FormClosedEventArgs e)
         {

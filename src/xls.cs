@@ -16,15 +16,15 @@ namespace TView {
 		private const bool WRITE_FAHRENHEIGHT = true;
 
 		private NPOI.HSSF.UserModel.HSSFWorkbook hssfworkbook;
-		private NPOI.SS.UserModel.CellStyle dateTimeCellStyle;
-		private NPOI.SS.UserModel.CellStyle dataCellStyle;
-		private NPOI.SS.UserModel.CellStyle temperatureCellStyle;
+		private NPOI.SS.UserModel.ICellStyle dateTimeCellStyle;
+		private NPOI.SS.UserModel.ICellStyle dataCellStyle;
+		private NPOI.SS.UserModel.ICellStyle temperatureCellStyle;
 
 		#region Data members
 		private ChartData chart;
 		private String filename;
 		private DateTime time;
-		private NPOI.SS.UserModel.Sheet sheet;
+		private NPOI.SS.UserModel.ISheet sheet;
 		private ChartDataCurveSetEnumerator curve_set;
 		private string tv_name;
 		private string sensor_name;
@@ -41,18 +41,18 @@ namespace TView {
 			// Cells in column 0 hold real date values shown with this format, so Excel can sort
 			// and compute with them.
 			this.dateTimeCellStyle.DataFormat = this.hssfworkbook.CreateDataFormat().GetFormat("yyyy/mm/dd hh:mm:ss;@");
-			this.dateTimeCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.RIGHT;
+			this.dateTimeCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Right;
 			this.dataCellStyle = this.hssfworkbook.CreateCellStyle();
-			this.dataCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.RIGHT;
+			this.dataCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Right;
 
 			this.temperatureCellStyle = this.hssfworkbook.CreateCellStyle();
-			this.temperatureCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.RIGHT;
+			this.temperatureCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Right;
 			// Temperature columns display two decimals; the stored value keeps full precision.
 			this.temperatureCellStyle.DataFormat = HSSFDataFormat.GetBuiltinFormat("0.00");
 		}
 		#region helpers
-		private NPOI.SS.UserModel.Row get_row(int row_index) {
-			NPOI.SS.UserModel.Row row = sheet.GetRow(row_index);
+		private NPOI.SS.UserModel.IRow get_row(int row_index) {
+			NPOI.SS.UserModel.IRow row = sheet.GetRow(row_index);
 			if (null == row)
 				return sheet.CreateRow(row_index);
 
@@ -64,9 +64,9 @@ namespace TView {
 		/// time by StorePeriod seconds. With a start of 12:00:00 and a period of 60, new rows read
 		/// 12:00:00, 12:01:00 and so on.
 		/// </summary>
-		private NPOI.SS.UserModel.Row get_timestamped_row(int row_index) {
-			NPOI.SS.UserModel.Row row = this.get_row(row_index);
-			NPOI.SS.UserModel.Cell c = row.GetCell(0);
+		private NPOI.SS.UserModel.IRow get_timestamped_row(int row_index) {
+			NPOI.SS.UserModel.IRow row = this.get_row(row_index);
+			NPOI.SS.UserModel.ICell c = row.GetCell(0);
 			if (null == c) {
 				c = row.CreateCell(0);
 				c.SetCellValue(this.time);
@@ -76,7 +76,7 @@ namespace TView {
 			return row;
 		}
 
-		private NPOI.SS.UserModel.Row get_timestamped_row() {
+		private NPOI.SS.UserModel.IRow get_timestamped_row() {
 			// Before any data row exists, a new row is started after the header; after that the
 			// last row is reused, so events are attached to the most recent sample row.
 			if (this.sheet.LastRowNum < this.header_lines)
@@ -85,27 +85,27 @@ namespace TView {
 				return this.get_timestamped_row(this.sheet.LastRowNum);
 		}
 
-		private NPOI.SS.UserModel.Cell get_cell(int row_index, int column_index) {
-			NPOI.SS.UserModel.Row row = this.get_row(row_index);
-			NPOI.SS.UserModel.Cell cell = row.GetCell(column_index);
+		private NPOI.SS.UserModel.ICell get_cell(int row_index, int column_index) {
+			NPOI.SS.UserModel.IRow row = this.get_row(row_index);
+			NPOI.SS.UserModel.ICell cell = row.GetCell(column_index);
 			if (null == cell)
 				cell = row.CreateCell(column_index);
 
 			return cell;
 		}
 
-		private NPOI.SS.UserModel.Cell get_timestamped_cell(int row_index, int column_index) {
-			NPOI.SS.UserModel.Row row = this.get_timestamped_row(row_index);
-			NPOI.SS.UserModel.Cell cell = row.GetCell(column_index);
+		private NPOI.SS.UserModel.ICell get_timestamped_cell(int row_index, int column_index) {
+			NPOI.SS.UserModel.IRow row = this.get_timestamped_row(row_index);
+			NPOI.SS.UserModel.ICell cell = row.GetCell(column_index);
 			if (null == cell)
 				cell = row.CreateCell(column_index);
 
 			return cell;
 		}
 
-		private NPOI.SS.UserModel.Cell get_timestamped_cell(int column_index) {
-			NPOI.SS.UserModel.Row row = this.get_timestamped_row();
-			NPOI.SS.UserModel.Cell cell = row.GetCell(column_index);
+		private NPOI.SS.UserModel.ICell get_timestamped_cell(int column_index) {
+			NPOI.SS.UserModel.IRow row = this.get_timestamped_row();
+			NPOI.SS.UserModel.ICell cell = row.GetCell(column_index);
 			if (null == cell)
 				cell = row.CreateCell(column_index);
 
@@ -136,7 +136,7 @@ namespace TView {
 		}
 
 		private void add_asynchronous(int column) {
-			NPOI.SS.UserModel.Cell cell = this.get_timestamped_cell(column);
+			NPOI.SS.UserModel.ICell cell = this.get_timestamped_cell(column);
 			// A new cell reads as 0, so each event of a type on the same row adds one to that
 			// row's count.
 			cell.SetCellValue(cell.NumericCellValue + 1);
@@ -175,7 +175,7 @@ namespace TView {
 			get_cell(this.header_lines++, 0).SetCellValue("");
 
 			//write headers
-			NPOI.SS.UserModel.CellStyle[] styles = new NPOI.SS.UserModel.CellStyle[2 * curve_set.NumCurves];
+			NPOI.SS.UserModel.ICellStyle[] styles = new NPOI.SS.UserModel.ICellStyle[2 * curve_set.NumCurves];
 
 			get_cell(this.header_lines, 0).SetCellValue("Date/Time");
 			get_cell(this.header_lines, 0).CellStyle = this.dataCellStyle;
@@ -251,7 +251,7 @@ namespace TView {
 					int i = 0;
 
 					foreach(TViewValue val in tview_sample) {
-						NPOI.SS.UserModel.Cell cell = this.get_timestamped_cell(row, this.get_column_index(item, j) + i);
+						NPOI.SS.UserModel.ICell cell = this.get_timestamped_cell(row, this.get_column_index(item, j) + i);
 						cell.SetCellValue(val.Value);
 						cell.CellStyle = styles[i++];
 						if(curve_set.CurveType(curve++) == DeviceChannelType.DEVICE_CHANNEL_TYPE_TEMPERATURE) {

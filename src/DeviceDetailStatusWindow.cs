@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TView
+{
+    /// <summary>
+    /// A device's detail window: its chart and its event log. There is one window per device,
+    /// since a chart's control can have one parent only.
+    /// </summary>
+    public class DeviceDetailStatusWindow : Form
+    {
+        private static Dictionary<int, DeviceDetailStatusWindow> _windows = new Dictionary<int, DeviceDetailStatusWindow>();
+
+        private ChartData _chart;
+        private TViewEventLog _log;
+        private Panel chartPanel;
+        private TextBox logTextBox;
+        private bool _refresh_pending;
+
+        /// <summary>
+        /// Shows the device's window, creating it when it is not open. Call on the Device Status
+        /// window's thread.
+        /// </summary>
+        public static void Create(int device_data_id, ChartData chart, TViewEventLog log)
+        {
+            DeviceDetailStatusWindow window;
+            if (!_windows.TryGetValue(device_data_id, out window) || window.IsDisposed)
+            {
+                window = new DeviceDetailStatusWindow(device_data_id, chart, log);
+                _windows[device_data_id] = window;
+            }
+            window.Visible = true;
+            window.BringToFront();
+        }
+
+        private DeviceDetailStatusWindow(int device_data_id, ChartData chart, TViewEventLog log)
+        {
+            _chart = chart;
+            _log = log;
+
+            chartPanel = new Panel();
+            chartPanel.Dock = DockStyle.Fill;
+            logTextBox = new TextBox();
+            logTextBox.Multiline = true;
+            logTextBox.ReadOnly = true;
+            logTextBox.ScrollBars = ScrollBars.Both;
+            logTextBox.Dock = DockStyle.Bottom;
+            logTextBox.Height = 150;
+            Controls.Add(chartPanel);
+            Controls.Add(logTextBox);
+            ClientSize = new Size(760, 560);
+            Text = "Device Status: " + DeviceDatabase.Instance.DeviceName(device_data_id);
+
+            if (_chart != null)
+            {
+                _chart.AddToControlCollection(chartPanel.Controls);
+                chartPanel.Resize += delegate { _chart.SetSize(0, 0, chartPanel.ClientSize.Width, chartPanel.ClientSize.Height); };
+            }
+            if (_log != null)
+            {
+                _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
+                _log.EntryDeleted += new TViewEventLog.EntryDeletedDelegate(log_Changed);
+            }
+            HandleCreated += delegate
+            {
+                RefreshLog();
+                if (_chart != null)
+                {
+                    _chart.SetSize(0, 0, chartPanel.ClientSize.Width, chartPanel.ClientSize.Height);
+                    _chart.Redraw(true);
+                }
+            };
+            FormClosed += delegate
+            {
+                if (_log != null)
+                {
+                    _log.EntryWritten -= log_Changed;
+                    _log.EntryDeleted -= log_Changed;
+                }
+                if (_chart != null)
+                    _chart.RemoveFromControlCollection(chartPanel.Controls);
+                _windows.Remove(device_data_id);
+            };
+        }
+
+        /// <summary>
+        /// Raised inside the log's lock on the writer's thread, so the refresh is only queued.
+        /// </summary>
+        private void log_Changed(object sender)
+        {
+            if (_refresh_pending || !IsHandleCreated)
+                return;
+            _refresh_pending = true;
+            BeginInvoke(new MethodInvoker(RefreshLog));
+        }
+
+        private void RefreshLog()
+        {
+            _refresh_pending = false;
+            if (_log == null)
+                return;
+            string[] lines;
+            lock (_log.SynchronizingObject)
+            {
+                lines = _log.Entries.ToArray();
+            }
+            logTextBox.Lines = lines;
+            logTextBox.SelectionStart = logTextBox.TextLength;
+            logTextBox.ScrollToCaret();
+        }
+    }
+}

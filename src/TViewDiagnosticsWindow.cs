@@ -1,0 +1,105 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+namespace TView
+{
+    /// <summary>
+    /// Keeps the program's diagnostics lines in a bounded log and shows them in a read-only
+    /// window. debug may be called from any thread, before any window exists.
+    /// </summary>
+    public class TViewDiagnosticsWindow : Form
+    {
+        private const int NUM_LINES = 5000;
+
+        private static TViewEventLog _log = new TViewEventLog(NUM_LINES);
+        private static TViewDiagnosticsWindow _window = null;
+
+        private TextBox logTextBox;
+        private bool _refresh_pending;
+
+        public static void debug(string text)
+        {
+            _log.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff") + " " + text);
+        }
+
+        /// <summary>
+        /// Appends the kept lines to a file.
+        /// </summary>
+        public static void AppendAllText(string filename)
+        {
+            string[] lines;
+            lock (_log.SynchronizingObject)
+            {
+                lines = _log.Entries.ToArray();
+            }
+            File.AppendAllText(filename, Environment.NewLine + "DIAGNOSTICS:" + Environment.NewLine +
+                String.Join(Environment.NewLine, lines) + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// Shows the window, creating it on the first call. Call on the UI thread.
+        /// </summary>
+        public static new void Show()
+        {
+            if (_window == null || _window.IsDisposed)
+                _window = new TViewDiagnosticsWindow();
+            _window.Visible = true;
+            if (_window.WindowState == FormWindowState.Minimized)
+                _window.WindowState = FormWindowState.Normal;
+            _window.BringToFront();
+        }
+
+        private TViewDiagnosticsWindow()
+        {
+            logTextBox = new TextBox();
+            logTextBox.Multiline = true;
+            logTextBox.ReadOnly = true;
+            logTextBox.ScrollBars = ScrollBars.Both;
+            logTextBox.WordWrap = false;
+            logTextBox.Dock = DockStyle.Fill;
+            logTextBox.Font = new Font(FontFamily.GenericMonospace, 8.25F);
+            Controls.Add(logTextBox);
+            ClientSize = new Size(800, 400);
+            Text = "TView Diagnostics";
+            FormClosing += new FormClosingEventHandler(TViewDiagnosticsWindow_FormClosing);
+            HandleCreated += delegate { RefreshText(); };
+            _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
+        }
+
+        /// <summary>
+        /// Raised inside the log's lock on the writer's thread, so the refresh is only queued.
+        /// </summary>
+        private void log_Changed(object sender)
+        {
+            if (_refresh_pending || !IsHandleCreated)
+                return;
+            _refresh_pending = true;
+            BeginInvoke(new MethodInvoker(RefreshText));
+        }
+
+        private void RefreshText()
+        {
+            _refresh_pending = false;
+            string[] lines;
+            lock (_log.SynchronizingObject)
+            {
+                lines = _log.Entries.ToArray();
+            }
+            logTextBox.Lines = lines;
+            logTextBox.SelectionStart = logTextBox.TextLength;
+            logTextBox.ScrollToCaret();
+        }
+
+        private void TViewDiagnosticsWindow_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            // Closing hides the window, so it keeps following the log.
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Visible = false;
+            }
+        }
+    }
+}
