@@ -213,7 +213,9 @@ namespace TView
                         case System.Xml.XmlNodeType.Element: // The node is an element.
 
                             if (reader.Name == "Title") {
-                                bool done = false;
+                                // An empty element has no Text or EndElement node, like Username below.
+                                bool done = reader.IsEmptyElement;
+                                if (done) Title = "";
                                 while (!done && reader.Read()) {
                                     switch (reader.NodeType) {
                                         case XmlNodeType.Text:

@@ -652,7 +652,7 @@ namespace TView
         {
             cd.CurveAdded += new ChartData.CurveAddedHandler(ChartCurveMod);
             cd.CurveRemoved += new ChartData.CurveRemovedHandler(ChartCurveMod);
-            _chart_data.Add(cd);
+            _chart_data.Insert(index, cd);
             TabPage new_page = new TabPage();
             cd.AddToControlCollection(new_page.Controls);
 
@@ -671,7 +671,7 @@ namespace TView
             // tabs, _chart_data and the tab control's pages are kept in step by index. Every add
             // or remove must touch all three.
             tabs.Insert(index, new_page);
-            tabControl1.Controls.Add(new_page);
+            tabControl1.TabPages.Insert(index, new_page);
             tabControl1.SelectedIndex = index;
 
             NumChartsUpdated();
@@ -692,7 +692,11 @@ namespace TView
             {
                 d = MessageBox.Show("Save changes to " + _chart_data[index].Filename + "?", "Save chart?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (d == DialogResult.Yes)
-                    txv.write(_chart_data[index], _chart_data[index].Filename);
+                {
+                    string user, org;
+                    UserInfo.Instance.GetUserInfo(out user, out org);
+                    txv.write(_chart_data[index], _chart_data[index].Filename, user, org);
+                }
                 else if (d == DialogResult.Cancel)
                     return false;
             }
@@ -1042,11 +1046,13 @@ namespace TView
                 if (cd.IsFileEncrypted)
                 {
                     lock_closed_picture_box.Visible = true;
+                    lock_open_picture_box.Visible = false;
                     dataEncryptedText.Text = "  Encrypted";
                 }
                 else
                 {
                     lock_open_picture_box.Visible = true;
+                    lock_closed_picture_box.Visible = false;
                     dataEncryptedText.Text = "Not Encrypted";
                 }
 

@@ -4,7 +4,7 @@
 It holds its own simulated state (serial number, two ports with a temperature and a humidity
 channel each, a clock, samples stored since it started, alarm limits, a battery) and answers
 the program's device protocol from that state:
-  - protocol 2n (HTTP, chunked replies) on 127.0.0.1:--port, for the program's client mode;
+  - protocol 2n (HTTP, chunked replies) on --host (127.0.0.1):--port, for the program's client mode;
   - the device-initiated mode with --connect HOST:PORT (the program's listener): it connects
     and answers every request on that one socket;
   - protocol 2 (raw ASCII, 0x5C doubled) on a pseudo-terminal linked as --serial DIR/COMn.
@@ -182,10 +182,10 @@ def serve_http(device, conn):
         conn.close()
 
 
-def listen(device, port):
+def listen(device, host, port):
     server = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
     server.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    server.bind(("127.0.0.1", port))
+    server.bind((host, port))
     server.listen(8)
     while True:
         conn, _ = server.accept()
@@ -232,7 +232,8 @@ def serve_serial(device, link):
 
 def main():
     p = argparse.ArgumentParser(description=__doc__.splitlines()[0])
-    p.add_argument("--port", type=int, default=8080, help="TCP port on 127.0.0.1 for protocol 2n (0 = none)")
+    p.add_argument("--host", default="127.0.0.1", help="loopback address to listen on")
+    p.add_argument("--port", type=int, default=8080, help="TCP port for protocol 2n (0 = none)")
     p.add_argument("--connect", help="HOST:PORT of the program's listener (device-initiated mode)")
     p.add_argument("--serial", help="path of the COMn link to a pseudo-terminal speaking protocol 2")
     p.add_argument("--serial-number", type=int, default=123456)
@@ -242,7 +243,7 @@ def main():
     args = p.parse_args()
     device = Logger(args.serial_number, args.store_period, args.history)
     if args.port:
-        threading.Thread(target=listen, args=(device, args.port), daemon=True).start()
+        threading.Thread(target=listen, args=(device, args.host, args.port), daemon=True).start()
     if args.connect:
         threading.Thread(target=connect, args=(device, args.connect), daemon=True).start()
     if args.serial:

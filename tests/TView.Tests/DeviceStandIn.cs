@@ -36,11 +36,16 @@ namespace TView.Tests
             settings.GetProperty("Item", new Type[] { typeof(string) }).SetValue(instance, value, new object[] { name });
         }
 
-        public DeviceStandIn()
+        public DeviceStandIn() : this("127.0.0.1", 123456)
+        {
+        }
+
+        internal DeviceStandIn(string host, int serial_number)
         {
             SetSetting("DeviceIPv4ClientPort", Port);
             ProcessStartInfo info = new ProcessStartInfo("python3",
-                "\"" + Path.Combine(RepoRoot, "stubs", "device.py") + "\" --port " + Port + " --lifetime 600");
+                "\"" + Path.Combine(RepoRoot, "stubs", "device.py") + "\" --host " + host + " --port " + Port +
+                " --serial-number " + serial_number + " --lifetime 600");
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             _process = Process.Start(info);
@@ -48,9 +53,40 @@ namespace TView.Tests
             Assert.Contains("ready", ready);
         }
 
+        /// <summary>
+        /// The ID of the device on the address, linked through the program's own DeviceLink.
+        /// </summary>
+        public static int Link(string address)
+        {
+            DeviceIPv4Port port = new DeviceIPv4Port(address);
+            DeviceLinkHandle handle = DeviceLinkDatabase.Instance.Get(port);
+            if (handle == null)
+            {
+                new DeviceLink(port);
+                handle = DeviceLinkDatabase.Instance.Get(port);
+            }
+            Assert.NotNull(handle);
+            return handle.DeviceData.ID;
+        }
+
+        public static ChartData NewChart(string title)
+        {
+            return new ChartData(title, 0, 0, 600, 400, false, ZedGraph.LegendPos.Bottom, System.Drawing.Color.White);
+        }
+
+        /// <summary>
+        /// Downloads every sample of the device into the chart, as the Download button does.
+        /// </summary>
+        public static void Download(int device_data_id, ChartData chart)
+        {
+            TViewDownloadAction action = new TViewDownloadAction(device_data_id, chart) { DownloadDeviceInfo = true, DownloadSensorInfoList = true, DownloadAllData = true };
+            action.Execute();
+            Assert.Null(action.Exception);
+        }
+
         public void Dispose()
         {
-            try { _process.Kill(); } catch { }
+            try { _process.Kill(); _process.WaitForExit(5000); } catch { }
             _process.Dispose();
         }
     }

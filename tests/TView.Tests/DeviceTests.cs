@@ -9,15 +9,7 @@ namespace TView.Tests
     {
         private static int LinkedDevice()
         {
-            DeviceIPv4Port port = new DeviceIPv4Port("127.0.0.1");
-            DeviceLinkHandle handle = DeviceLinkDatabase.Instance.Get(port);
-            if (handle == null)
-            {
-                new DeviceLink(port);
-                handle = DeviceLinkDatabase.Instance.Get(port);
-            }
-            Assert.NotNull(handle);
-            return handle.DeviceData.ID;
+            return DeviceStandIn.Link("127.0.0.1");
         }
 
         private static TViewDownloadAction Run(TViewDownloadAction action)
@@ -75,9 +67,8 @@ namespace TView.Tests
         [Fact]
         public void DownloadFillsTheChart()
         {
-            ChartData chart = new ChartData("Download", 0, 0, 600, 400, false, ZedGraph.LegendPos.Bottom, System.Drawing.Color.White);
-            TViewDownloadAction action = new TViewDownloadAction(LinkedDevice(), chart) { DownloadDeviceInfo = true, DownloadSensorInfoList = true, DownloadAllData = true };
-            Run(action);
+            ChartData chart = DeviceStandIn.NewChart("Download");
+            DeviceStandIn.Download(LinkedDevice(), chart);
             Assert.Equal(4, chart.CurveCount);
             Curve temperature = chart.Curves.First(c => c.Port == 0 && c.Channel == 0);
             Assert.True(temperature.NumPoints >= 120);
