@@ -82,10 +82,11 @@ namespace TView
                             // the getter would still see null and construct again without end.
                             PortToScanWindow.instance = new PortToScanWindow ();
                             PortToScanWindow.Instance.serialPortListBox.Items.Clear ();
-                            // This replaces the designer's placeholder list with the ports present
-                            // on this machine. Ports missing from this list cannot be highlighted,
-                            // so OK always leaves them inside the scan ranges.
-                            PortToScanWindow.Instance.serialPortListBox.Items.AddRange ((object[])SerialPort.GetPortNames ());
+                            // This replaces the designer's placeholder list with the COMn ports present
+                            // on this machine; other names (/dev/ttyS0 on Linux) have no COM number.
+                            // Ports missing from this list cannot be highlighted, so OK always leaves
+                            // them inside the scan ranges.
+                            PortToScanWindow.Instance.serialPortListBox.Items.AddRange ((object[])Array.FindAll (SerialPort.GetPortNames (), name => System.Text.RegularExpressions.Regex.IsMatch (name, "^[Cc][Oo][Mm][0-9]+$")));
 
                             // erase ipv4 window...
                             PortToScanWindow.Instance.ipv4TextBox.Clear ();

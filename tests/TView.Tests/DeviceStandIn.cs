@@ -84,6 +84,14 @@ namespace TView.Tests
             Assert.Null(action.Exception);
         }
 
+        /// <summary>
+        /// A second device, on 127.0.0.3, for tests that need one of their own.
+        /// </summary>
+        public class Second : DeviceStandIn
+        {
+            public Second() : base("127.0.0.3", 777777) { }
+        }
+
         public void Dispose()
         {
             try { _process.Kill(); _process.WaitForExit(5000); } catch { }
