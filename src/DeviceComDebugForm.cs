@@ -298,6 +298,22 @@ namespace TView
             this.Show();
         }
 
+        /// <summary>
+        /// Opacity 0 keeps the form out of sight on Windows, but not on an X display without a
+        /// compositor, where Show and Application.Run would map it: there a form meant hidden gets
+        /// its handle and stays unmapped until FormVisible shows it.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (value && Opacity == 0)
+            {
+                if (!IsHandleCreated)
+                    CreateHandle();
+                value = false;
+            }
+            base.SetVisibleCore(value);
+        }
+
         private void Form_Load(object sender, EventArgs e)
         {
             this.Visible = false;

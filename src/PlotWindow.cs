@@ -776,8 +776,9 @@ namespace TView
             tabControl1.DrawMode = TabDrawMode.OwnerDrawFixed;
             tabControl1.SelectedIndexChanged += new EventHandler(tabControl1_SelectedIndexChanged);
             // The user-info window is shown at start. It disables this form until it raises
-            // Changed.
-            changeUserInformationToolStripMenuItem_Click(this, null);
+            // Changed. It waits for Shown: under Mono a form disabled before it is first shown
+            // takes no input after it is enabled again.
+            Shown += delegate { changeUserInformationToolStripMenuItem_Click(this, null); };
             SetSize( );
         }
 
