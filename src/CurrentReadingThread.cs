@@ -1523,11 +1523,9 @@ namespace TView
                         List<TViewAlarmStart> astart_list = new List<TViewAlarmStart>();
                         List<TViewAlarmEnd> aend_list = new List<TViewAlarmEnd>();
                         // Counts how many samples of this block were already taken in an earlier
-                        // download, rounding to the nearest store period. Only the Seconds
-                        // component of the TimeSpan is used, so the count covers a gap of less
-                        // than one minute. Example: a gap of 40 s with a StorePeriod of 30 gives
-                        // (40 + 15) / 30 = 1.
-                        int num_already_downloaded = ((LastDownloaded[port_num] - DownloadStart[port_num]).Seconds +
+                        // download, rounding to the nearest store period. Example: a gap of 40 s
+                        // with a StorePeriod of 30 gives (40 + 15) / 30 = 1.
+                        int num_already_downloaded = ((int)(LastDownloaded[port_num] - DownloadStart[port_num]).TotalSeconds +
                             download_action.SensorInfoList[port_num].StorePeriod / 2) / download_action.SensorInfoList[port_num].StorePeriod;
                         int items_seen = 0;
                         // Items up to num_already_downloaded samples are skipped, including any
@@ -2140,7 +2138,7 @@ namespace TView
                             {
                                 if (CommunicationStatusChanged != null)
                                 {
-                                    AddLog("Communication with device recovered");
+                                    AddLog("Communication with device lost");
                                     CommunicationStatusChanged(this, false);
                                     CommuncationLost = true;
                                 }

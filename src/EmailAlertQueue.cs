@@ -87,6 +87,7 @@ namespace TView
                 try
                 {
                     EmailAlertSingleton.Send( current.Body );
+                    current.Sent = DateTime.Now;
                     current.State = Message.MessageState.SENT;
                 }
                 catch ( ThreadAbortException e )

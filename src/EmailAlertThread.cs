@@ -182,7 +182,8 @@ namespace TView
                 }
                 try
                 {
-                  if (CurrentReadingWindow.Instance.IsDownloadRunning(device.ID))
+                  // Instance would create the window on this timer thread when none is open.
+                  if (CurrentReadingWindow.IsInitialized && CurrentReadingWindow.Instance.IsDownloadRunning(device.ID))
                     device_status.DownloadedElsewhere = true;
                 }
                 catch (Exception)
