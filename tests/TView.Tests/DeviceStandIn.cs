@@ -92,6 +92,32 @@ namespace TView.Tests
             public Second() : base("127.0.0.3", 777777) { }
         }
 
+        private static System.Windows.Forms.Control _ui;
+
+        /// <summary>
+        /// Runs the call on a thread with a message loop, as the program's own windows do, so that
+        /// charts made there can be updated from the download threads.
+        /// </summary>
+        public static T OnUiThread<T>(Func<T> call)
+        {
+            if (_ui == null)
+            {
+                System.Threading.ManualResetEvent ready = new System.Threading.ManualResetEvent(false);
+                System.Threading.Thread thread = new System.Threading.Thread(() =>
+                {
+                    _ui = new System.Windows.Forms.Control();
+                    _ui.CreateControl();
+                    ready.Set();
+                    System.Windows.Forms.Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(System.Threading.ApartmentState.STA);
+                thread.Start();
+                ready.WaitOne();
+            }
+            return (T)_ui.Invoke(call);
+        }
+
         public void Dispose()
         {
             try { _process.Kill(); _process.WaitForExit(5000); } catch { }
