@@ -1,0 +1,66 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace TView.Tests
+{
+    public class CurrentReadingTests : IClassFixture<DeviceStandIn>
+    {
+        [Fact]
+        public void ReadingThreadDeliversCurrentValuesAndAlarmsToItsChart()
+        {
+            int device = DeviceStandIn.Link("127.0.0.1");
+            ManualResetEvent updated = new ManualResetEvent(false);
+            // Made on the UI thread, as the Current Reading window does.
+            CurrentReadingThread thread = DeviceStandIn.OnUiThread(() => new CurrentReadingThread(device, DeviceStandIn.NewChart("Lab")));
+            thread.CurrentUpdateEvent += sender => { if (sender.Current != null && sender.Current.NumPorts() > 0) updated.Set(); };
+            PortCollection ports = new PortCollection();
+            ports.Add(new PortConfigurationElement(0));
+            ports.Add(new PortConfigurationElement(1));
+            thread.SetupPorts(ports);
+            try
+            {
+                Assert.True(updated.WaitOne(30000));
+                Assert.Equal(AlarmLimit.NEITHER, thread.Current.GetValue(0, 0).Alarm);
+                Assert.Equal(AlarmLimit.HIGH, thread.Current.GetValue(1, 0).Alarm);
+                Assert.InRange(thread.Current.GetValue(1, 0).Value, 30.0, 36.0);
+                for (int i = 0; i < 100 && thread.Chart.CurveCount < 4; i++)
+                    Thread.Sleep(100);
+                Assert.Equal(4, thread.Chart.CurveCount);
+            }
+            finally
+            {
+                thread.AbortDownloading();
+            }
+        }
+
+        [Fact]
+        public void ScheduledDeviceAlarmReachesTheDeviceStatusList()
+        {
+            int device = DeviceStandIn.Link("127.0.0.1");
+            ManualResetEvent alarm = new ManualResetEvent(false);
+            string text = null;
+            DeviceStatusWindow.StatusItemAddedDelegate added = (window, item) =>
+            {
+                if (item.EventString().Contains("High alarm on sensor 2")) { text = item.EventString(); alarm.Set(); }
+            };
+            DeviceStatusWindow.Instance.StatusItemAdded += added;
+            DownloadSchedule schedule = new DownloadSchedule();
+            schedule.DeviceDataID = device;
+            schedule.FilenameBase = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tview-status-" + Guid.NewGuid().ToString("N") + ".txv");
+            schedule.NewFileFrequency = DownloadSchedule.NewFileFrequencyEnum.DAILY;
+            schedule.Ports.Add(new PortConfigurationElement(1));
+            int id = DeviceStandIn.OnUiThread(() => DownloadDatabase.Instance.Add(schedule));
+            try
+            {
+                Assert.True(alarm.WaitOne(60000));
+                Assert.Contains("High alarm on sensor 2", text);
+            }
+            finally
+            {
+                DeviceStatusWindow.Instance.StatusItemAdded -= added;
+                DownloadDatabase.Instance.Remove(id);
+            }
+        }
+    }
+}
