@@ -99,16 +99,8 @@ namespace TView
         private void RefreshLog()
         {
             _refresh_pending = false;
-            if (_log == null)
-                return;
-            string[] lines;
-            lock (_log.SynchronizingObject)
-            {
-                lines = _log.Entries.ToArray();
-            }
-            logTextBox.Lines = lines;
-            logTextBox.SelectionStart = logTextBox.TextLength;
-            logTextBox.ScrollToCaret();
+            if (_log != null)
+                TViewDiagnosticsWindow.ShowLog(logTextBox, _log);
         }
     }
 }

@@ -82,14 +82,22 @@ namespace TView
         private void RefreshText()
         {
             _refresh_pending = false;
+            ShowLog(logTextBox, _log);
+        }
+
+        /// <summary>
+        /// Fills the text box with the log's lines and scrolls to the last one.
+        /// </summary>
+        internal static void ShowLog(TextBox box, TViewEventLog log)
+        {
             string[] lines;
-            lock (_log.SynchronizingObject)
+            lock (log.SynchronizingObject)
             {
-                lines = _log.Entries.ToArray();
+                lines = log.Entries.ToArray();
             }
-            logTextBox.Lines = lines;
-            logTextBox.SelectionStart = logTextBox.TextLength;
-            logTextBox.ScrollToCaret();
+            box.Lines = lines;
+            box.SelectionStart = box.TextLength;
+            box.ScrollToCaret();
         }
 
         private void TViewDiagnosticsWindow_FormClosing(object sender, FormClosingEventArgs e)
