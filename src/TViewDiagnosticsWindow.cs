@@ -11,13 +11,14 @@ namespace TView
     /// </summary>
     public class TViewDiagnosticsWindow : Form
     {
-        private const int NUM_LINES = 5000;
+        private const int NUM_LINES = 1000;
 
         private static TViewEventLog _log = new TViewEventLog(NUM_LINES);
         private static TViewDiagnosticsWindow _window = null;
 
         private TextBox logTextBox;
-        private bool _refresh_pending;
+        private Timer refreshTimer;
+        private volatile bool _log_changed;
 
         public static void debug(string text)
         {
@@ -59,29 +60,33 @@ namespace TView
             logTextBox.ScrollBars = ScrollBars.Both;
             logTextBox.WordWrap = false;
             logTextBox.Dock = DockStyle.Fill;
-            logTextBox.Font = new Font(FontFamily.GenericMonospace, 8.25F);
             Controls.Add(logTextBox);
             ClientSize = new Size(800, 400);
             Text = "TView Diagnostics";
             FormClosing += new FormClosingEventHandler(TViewDiagnosticsWindow_FormClosing);
-            HandleCreated += delegate { RefreshText(); };
+            _log_changed = true;
             _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
+            // Lines can arrive many times a second from any thread, so the text follows the log
+            // on a timer of the window's own thread.
+            refreshTimer = new Timer();
+            refreshTimer.Interval = 500;
+            refreshTimer.Tick += new EventHandler(refreshTimer_Tick);
+            refreshTimer.Start();
         }
 
         /// <summary>
-        /// Raised inside the log's lock on the writer's thread, so the refresh is only queued.
+        /// Raised inside the log's lock on the writer's thread, so it only marks the text stale.
         /// </summary>
         private void log_Changed(object sender)
         {
-            if (_refresh_pending || !IsHandleCreated)
-                return;
-            _refresh_pending = true;
-            BeginInvoke(new MethodInvoker(RefreshText));
+            _log_changed = true;
         }
 
-        private void RefreshText()
+        private void refreshTimer_Tick(object sender, EventArgs e)
         {
-            _refresh_pending = false;
+            if (!_log_changed || !Visible)
+                return;
+            _log_changed = false;
             ShowLog(logTextBox, _log);
         }
 
@@ -95,7 +100,7 @@ namespace TView
             {
                 lines = log.Entries.ToArray();
             }
-            box.Lines = lines;
+            box.Text = String.Join(Environment.NewLine, lines);
             box.SelectionStart = box.TextLength;
             box.ScrollToCaret();
         }
