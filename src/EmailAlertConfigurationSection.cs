@@ -7,8 +7,13 @@ namespace TView
     /// </summary>
     public class EmailAlertConfigurationSection : ConfigurationSection
     {
+        /// <summary>
+        /// A new section starts from the settings' defaults (port 25, default credentials), which
+        /// Mono would otherwise reset to the types' zero values.
+        /// </summary>
         public EmailAlertConfigurationSection()
         {
+            EmailAlertConfiguration = new EmailAlertConfiguration();
         }
 
         /// <summary>
