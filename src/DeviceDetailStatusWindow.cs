@@ -18,13 +18,20 @@ namespace TView
         private Panel chartPanel;
         private TextBox logTextBox;
         private bool _refresh_pending;
+        private volatile bool _shown;
 
         /// <summary>
-        /// Shows the device's window, creating it when it is not open. Call on the Device Status
-        /// window's thread.
+        /// Shows the device's window, creating it when it is not open.
         /// </summary>
         public static void Create(int device_data_id, ChartData chart, TViewEventLog log)
         {
+            // The chart's control can only join a form of its own thread, so the window is made
+            // there.
+            if (chart != null && chart.InvokeRequired)
+            {
+                chart.BeginInvoke(new MethodInvoker(delegate { Create(device_data_id, chart, log); }));
+                return;
+            }
             DeviceDetailStatusWindow window;
             if (!_windows.TryGetValue(device_data_id, out window) || window.IsDisposed)
             {
@@ -63,8 +70,11 @@ namespace TView
                 _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
                 _log.EntryDeleted += new TViewEventLog.EntryDeletedDelegate(log_Changed);
             }
-            HandleCreated += delegate
+            // Filled once shown: under Mono a text box that scrolls before its window is mapped
+            // waits for the X server forever.
+            Shown += delegate
             {
+                _shown = true;
                 RefreshLog();
                 if (_chart != null)
                 {
@@ -90,7 +100,7 @@ namespace TView
         /// </summary>
         private void log_Changed(object sender)
         {
-            if (_refresh_pending || !IsHandleCreated)
+            if (_refresh_pending || !_shown)
                 return;
             _refresh_pending = true;
             BeginInvoke(new MethodInvoker(RefreshLog));
