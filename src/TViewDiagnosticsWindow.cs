@@ -63,7 +63,9 @@ namespace TView
             Controls.Add(logTextBox);
             ClientSize = new Size(800, 400);
             Text = "TView Diagnostics";
-            FormClosing += new FormClosingEventHandler(TViewDiagnosticsWindow_FormClosing);
+            // Closing disposes the window; Show makes a new one. Under Mono a hidden text box that
+            // holds text can hang while its window is mapped again.
+            FormClosed += delegate { refreshTimer.Stop(); _log.EntryWritten -= log_Changed; };
             _log_changed = true;
             _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
             // Lines can arrive many times a second from any thread, so the text follows the log
@@ -103,16 +105,6 @@ namespace TView
             box.Text = String.Join(Environment.NewLine, lines);
             box.SelectionStart = box.TextLength;
             box.ScrollToCaret();
-        }
-
-        private void TViewDiagnosticsWindow_FormClosing(object sender, FormClosingEventArgs e)
-        {
-            // Closing hides the window, so it keeps following the log.
-            if (e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Visible = false;
-            }
         }
     }
 }
