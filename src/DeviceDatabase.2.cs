@@ -617,7 +617,8 @@ namespace TView
                         config.DeviceDatabaseElement.Add(Devices[i]);
                 }
 
-                cfg.Save(ConfigurationSaveMode.Modified);
+                // Forced, since Mono skips saving a file whose only list is now empty.
+                cfg.Save(ConfigurationSaveMode.Modified, true);
                 ConfigurationManager.RefreshSection(DatabaseConfigurationName);
 
                 Debug.log("Configuration file is: " + cfg.FilePath);

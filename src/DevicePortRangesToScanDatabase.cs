@@ -521,7 +521,8 @@ namespace TView
                             deviceLinkDBConfig.DevicePortRangesToScanDatabaseElement.Add(device_port_range);
                         }
                     }
-                    roamingConfig.Save(System.Configuration.ConfigurationSaveMode.Modified);
+                    // Forced, since Mono skips saving a file whose only list is now empty.
+                    roamingConfig.Save(System.Configuration.ConfigurationSaveMode.Modified, true);
                     System.Configuration.ConfigurationManager.RefreshSection(section_name);
                     Debug.log("Configuration file is: " + roamingConfig.FilePath);
                 }

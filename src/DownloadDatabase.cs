@@ -687,7 +687,8 @@ namespace TView
                         userSettings.DownloadDatabaseElement.Add(Schedules[i]);
 
                 }
-                configFile.Save(ConfigurationSaveMode.Modified);
+                // Forced, since Mono skips saving a file whose only list is now empty.
+                configFile.Save(ConfigurationSaveMode.Modified, true);
 
                 // Force a reload of a changed section.
                 System.Configuration.ConfigurationManager.RefreshSection(userConfigSectionName);

@@ -45,6 +45,11 @@ namespace TView.Tests
             Assert.False(serial.ContainsAddress(new DeviceSerialPort("COM5")));
             Assert.IsType<DeviceIPPortRange>(ranges[1]);
             Assert.True(DevicePortRangesToScanDatabase.Instance.ContainsAddress(new DeviceIPv4Port("127.0.0.1")));
+
+            // Emptied, the list stays empty after a restart.
+            DevicePortRangesToScanDatabase.Instance.Clear();
+            typeof(DevicePortRangesToScanDatabase).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Empty(DevicePortRangesToScanDatabase.Instance);
         }
 
         [Fact]
