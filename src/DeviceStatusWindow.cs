@@ -44,16 +44,17 @@ namespace TView
         int last_selected_filter;
 
         /// <summary>
-        /// Runs on the dedicated UI thread. The form is created here, under syncRoot, so that its
-        /// window handle belongs to this thread. The pulse then releases the caller that is waiting
-        /// in CreateDeviceStatusForm.
+        /// Runs on the dedicated UI thread, where Application.Run makes the window handle. The
+        /// pulse releases the caller that is waiting in CreateDeviceStatusForm once the form has
+        /// been shown and hidden again: under Mono, text laid out on two UI threads at once
+        /// corrupts the text renderer's memory, so the caller's window waits for this one.
         /// </summary>
         private static void DeviceStatusThread()
         {
             lock (syncRoot)
             {
                 CreateDeviceStatusForm();
-                Monitor.Pulse(syncRoot);
+                instance.Shown += delegate { lock (syncRoot) Monitor.Pulse(syncRoot); };
             }
 
             // Instance now finds instance set and returns it without creating another form. Run
