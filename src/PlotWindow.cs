@@ -770,6 +770,9 @@ namespace TView
 
         private void Form1_Load(object sender, EventArgs e)
         {
+            // Mono raises Load again whenever the window is remade, as Run in System Tray does.
+            if (tabs != null)
+                return;
 	    myInitializeComponent();
             Chart_Add(0);
             tabControl1.SelectedIndex = 0;
@@ -1645,7 +1648,7 @@ namespace TView
         private void usersGuideToolStripMenuItem_Click(object sender, EventArgs e)
         {
             try
-            { System.Diagnostics.Process.Start("TView 6.0 user guide.pdf"); }
+            { OpenDocument("TView 6.0 user guide.pdf"); }
             catch (Exception ee)
             {
                 Debug.log("Exception while opening user's guide: " +
@@ -2165,7 +2168,8 @@ namespace TView
                 _tray_icon.Icon = new System.Drawing.Icon(SystemIcons.Application, 40, 40);
                 _tray_icon.ContextMenu = cm;
                 _tray_icon.Visible = true;
-                _tray_icon.Click += new EventHandler(_tray_icon_Click);
+                // MouseClick, since Mono raises Click with no mouse details.
+                _tray_icon.MouseClick += new MouseEventHandler(_tray_icon_Click);
 
                 Visible = false;
             }
@@ -2351,11 +2355,23 @@ namespace TView
            EmailAlertWindow.ShowWindow();
         }
 
+        /// <summary>
+        /// Opens a document with its viewer. Mono starts a document as a program, so on Linux it
+        /// is handed to the desktop's opener.
+        /// </summary>
+        private static void OpenDocument(string file)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start("xdg-open", "\"" + file + "\"");
+            else
+                System.Diagnostics.Process.Start(file);
+        }
+
         private void emailAlertSetupToolStripMenuItem_Click(object sender, EventArgs e)
         {
             try
             {
-                System.Diagnostics.Process.Start("TView with Email Alert.pdf"); 
+                OpenDocument("TView with Email Alert.pdf");
             }
             catch (Exception ee)
             {
