@@ -59,19 +59,23 @@ namespace TView.Tests
             int id = DeviceStandIn.OnUiThread(() => DownloadDatabase.Instance.Add(NewSchedule(device, Path.Combine(folder, "Lab.txv"))));
             try
             {
-                string[] files = new string[0];
-                for (int i = 0; i < 120 && files.Length == 0; i++)
+                // Shortly after midnight the stored samples are split between two daily files,
+                // written one after the other; a file still being written is read again later.
+                int points = 0;
+                for (int i = 0; i < 120 && points < 120; i++)
                 {
                     Thread.Sleep(500);
-                    files = Directory.GetFiles(folder, "*.txv");
+                    points = 0;
+                    foreach (string file in Directory.GetFiles(folder, "*.txv"))
+                    {
+                        ChartData chart = DeviceStandIn.NewChart("Chart 1");
+                        try { txv.read(chart, file, "", ""); } catch (Exception) { continue; }
+                        Assert.Equal(4, chart.CurveCount);
+                        Assert.All(chart.Curves, c => Assert.Equal(device, c.DeviceDataID));
+                        points += chart.Curves[0].NumPoints;
+                    }
                 }
-                Assert.NotEmpty(files);
-                Thread.Sleep(1000);
-                ChartData chart = DeviceStandIn.NewChart("Chart 1");
-                txv.read(chart, files[0], "", "");
-                Assert.Equal(4, chart.CurveCount);
-                Assert.All(chart.Curves, c => Assert.Equal(device, c.DeviceDataID));
-                Assert.True(chart.Curves[0].NumPoints >= 120);
+                Assert.True(points >= 120);
             }
             finally
             {
