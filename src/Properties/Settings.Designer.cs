@@ -168,7 +168,7 @@ namespace TView.Properties {
     
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("60")]
+        [global::System.Configuration.DefaultSettingValueAttribute("5")]
         public double InfoCacheTimeout {
             get {
                 return ((double)(this["InfoCacheTimeout"]));
