@@ -6,12 +6,13 @@ using System.Windows.Forms;
 namespace TView
 {
     /// <summary>
-    /// A device's detail window: its chart and its event log. There is one window per device,
-    /// since a chart's control can have one parent only.
+    /// A device's detail window: its chart and its event log. There is one window per chart,
+    /// since a chart's control can have one parent only; a device given a new schedule has a new
+    /// chart.
     /// </summary>
     public class DeviceDetailStatusWindow : Form
     {
-        private static Dictionary<int, DeviceDetailStatusWindow> _windows = new Dictionary<int, DeviceDetailStatusWindow>();
+        private static Dictionary<object, DeviceDetailStatusWindow> _windows = new Dictionary<object, DeviceDetailStatusWindow>();
 
         private ChartData _chart;
         private TViewEventLog _log;
@@ -33,10 +34,11 @@ namespace TView
                 return;
             }
             DeviceDetailStatusWindow window;
-            if (!_windows.TryGetValue(device_data_id, out window) || window.IsDisposed)
+            object key = (object)chart ?? device_data_id;
+            if (!_windows.TryGetValue(key, out window) || window.IsDisposed)
             {
                 window = new DeviceDetailStatusWindow(device_data_id, chart, log);
-                _windows[device_data_id] = window;
+                _windows[key] = window;
             }
             window.Visible = true;
             window.BringToFront();
@@ -91,7 +93,7 @@ namespace TView
                 }
                 if (_chart != null)
                     _chart.RemoveFromControlCollection(chartPanel.Controls);
-                _windows.Remove(device_data_id);
+                _windows.Remove((object)_chart ?? device_data_id);
             };
         }
 

@@ -93,7 +93,9 @@ namespace TView
         }
 
         /// <summary>
-        /// Fills the text box with the log's lines and scrolls to the last one.
+        /// Fills the text box with the log's lines, newest first, so that the box never scrolls:
+        /// under Mono a text box that scrolls while another UI thread reads the X server's events
+        /// can wait for ever.
         /// </summary>
         internal static void ShowLog(TextBox box, TViewEventLog log)
         {
@@ -102,9 +104,8 @@ namespace TView
             {
                 lines = log.Entries.ToArray();
             }
+            Array.Reverse(lines);
             box.Text = String.Join(Environment.NewLine, lines);
-            box.SelectionStart = box.TextLength;
-            box.ScrollToCaret();
         }
     }
 }
