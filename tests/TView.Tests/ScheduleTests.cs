@@ -55,14 +55,17 @@ namespace TView.Tests
             string folder = Path.Combine(Path.GetTempPath(), "tview-schedule-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             int device = DeviceStandIn.Link("127.0.0.1");
+            // The user skips the start-up prompt; until then a schedule holds its next file back.
+            DeviceStandIn.OnUiThread(() => typeof(UserInfo).GetMethod("skipButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(UserInfo.Instance, new object[] { null, EventArgs.Empty }));
             // Schedules are made on the program's UI thread, which draws their charts.
             int id = DeviceStandIn.OnUiThread(() => DownloadDatabase.Instance.Add(NewSchedule(device, Path.Combine(folder, "Lab.txv"))));
             try
             {
                 // Shortly after midnight the stored samples are split between two daily files,
-                // written one after the other; a file still being written is read again later.
+                // the second saved a minute after the first; a file still being written is read again.
                 int points = 0;
-                for (int i = 0; i < 120 && points < 120; i++)
+                for (int i = 0; i < 240 && points < 120; i++)
                 {
                     Thread.Sleep(500);
                     points = 0;
