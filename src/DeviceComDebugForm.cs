@@ -279,8 +279,9 @@ namespace TView
         private List<byte[]> _receive_buffer;
 
         /// <summary>
-        /// Show() in the constructor creates the window handle, so Invoke and BeginInvoke work from
-        /// device threads before the user ever opens the form. Form_Load then hides it at once.
+        /// Show() in the constructor leaves the form hidden and without a window handle until the
+        /// user opens it on the main window's thread; until then the text boxes are written
+        /// directly.
         /// </summary>
         public DeviceComDebugForm()
         {
@@ -300,22 +301,19 @@ namespace TView
 
         /// <summary>
         /// Opacity 0 keeps the form out of sight on Windows, but not on an X display without a
-        /// compositor, where Show and Application.Run would map it: there a form meant hidden gets
-        /// its handle and stays unmapped until FormVisible shows it.
+        /// compositor, where Show would map it: there a form meant hidden stays unmapped until
+        /// FormVisible shows it.
         /// </summary>
         protected override void SetVisibleCore(bool value)
         {
-            if (value && Opacity == 0)
-            {
-                if (!IsHandleCreated)
-                    CreateHandle();
-                value = false;
-            }
-            base.SetVisibleCore(value);
+            base.SetVisibleCore(value && Opacity != 0);
         }
 
         private void Form_Load(object sender, EventArgs e)
         {
+            // Without a handle from the constructor, Load comes with the user's first opening,
+            // which FormVisible has made visible.
+            if (Opacity != 0) return;
             this.Visible = false;
             Opacity = 0;
             ShowInTaskbar = false;
@@ -355,8 +353,22 @@ namespace TView
         }
 
         /// <summary>
+        /// Under Mono a text box that scrolls waits for an X event that the message loop of another
+        /// UI thread (the Device Status window's) may take first, and then waits for ever. Holding
+        /// Mono's X lock keeps that loop out until the text box is done.
+        /// </summary>
+        internal static object TextLock
+        {
+            get
+            {
+                object x_lock = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")?.GetField("XlibLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null);
+                return x_lock ?? typeof(DeviceComDebugForm);
+            }
+        }
+
+        /// <summary>
         /// Opacity and ShowInTaskbar are set together with Visible, so the form cannot show in the
-        /// taskbar while invisible.
+        /// taskbar while invisible. Showing and hiding make the text boxes' windows again.
         /// </summary>
         public bool FormVisible
         {
@@ -367,17 +379,22 @@ namespace TView
 
             set
             {
+              lock (TextLock)
+              {
+                // Under Mono a change of ShowInTaskbar makes the window again, at a new place;
+                // there the designer's setting stays.
                 if (value)
                 {
-                    ShowInTaskbar = true;
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) ShowInTaskbar = true;
                     this.Opacity = 100;
                 }
                 else
                 {
-                    ShowInTaskbar = false;
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) ShowInTaskbar = false;
                     this.Opacity = 0;
                 }
                 this.Visible = value;
+              }
             }
         }
 
@@ -404,7 +421,8 @@ namespace TView
         public void CloseForm()
         {
             if (this.IsDisposed) return;
-            this.Invoke(new EventHandler(KillMe));
+            if (this.InvokeRequired) this.Invoke(new EventHandler(KillMe));
+            else KillMe(this, EventArgs.Empty);
         }
 
 
@@ -420,11 +438,11 @@ namespace TView
             if (textbox.InvokeRequired)
             {
                 AddCallback d = new AddCallback(AddText);
-                textbox.Invoke(d, new object[] { textbox, s });
+                textbox.BeginInvoke(d, new object[] { textbox, s });
             }
             else if (!textbox.IsDisposed)
             {
-                lock (this)
+                lock (this) lock (TextLock)
                 {
                     textbox.AppendText(s);
                 }
@@ -443,11 +461,11 @@ namespace TView
             if (textbox.InvokeRequired)
             {
                 RemoveCallback d = new RemoveCallback(RemoveText);
-                textbox.Invoke(d, new object[] { textbox, count });
+                textbox.BeginInvoke(d, new object[] { textbox, count });
             }
             else if (!textbox.IsDisposed)
             {
-                lock (this)
+                lock (this) lock (TextLock)
                 {
                     if (count < 0 || count > textbox.TextLength) textbox.ResetText();
                     else textbox.Text = textbox.Text.Substring(count);
@@ -520,7 +538,8 @@ namespace TView
             if (info.GetType() != typeof(DeviceSensorData)) return;
             UpdateSensorDataTextBoxDelegate d = new UpdateSensorDataTextBoxDelegate(UpdateSensorDataTextBox);
             // BeginInvoke does not wait, so the download thread is not held up by the UI.
-            this.BeginInvoke(d, new Object[] { downloadItemTextBox, (DeviceSensorData)info });
+            if (this.InvokeRequired) this.BeginInvoke(d, new Object[] { downloadItemTextBox, (DeviceSensorData)info });
+            else d(downloadItemTextBox, (DeviceSensorData)info);
         }
 
         private void RemoveStreamEventHandlers()

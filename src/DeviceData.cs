@@ -16,7 +16,6 @@ namespace TView
 
         private bool _no_save;
         private DeviceComDebugForm _debug_form;
-        private Thread _debug_form_thread;
         private Object _sync;
         private TViewExit.ShutdownCallbackDelegate _shutdown_callback;
 
@@ -31,31 +30,15 @@ namespace TView
                 if (this._debug_form == null) return;
                 this._debug_form.CloseForm(); // Don't delete outside debug form's thread
                 this._debug_form = null;
-                this._debug_form_thread = null;
                 Cleanup();
             }
         }
         /// <summary>
-        /// Runs the debug window with its own message loop on a separate thread, independent of the
-        /// main UI.
+        /// Creates the debug window on the calling thread. It has no window handle until it is
+        /// first shown, which happens on the main window's thread, where it then runs. Under Mono
+        /// every thread with a message loop reads the X server's events for every window, so a
+        /// loop of its own per device raced the program's other windows.
         /// </summary>
-        private void DebugFormThread()
-        {
-            lock (_sync)
-            {
-                // Must be set before Pulse, because the waiting creator reads _debug_form as soon
-                // as it is released.
-                this.DebugForm = new DeviceComDebugForm();
-                // Handle shutdown
-                this._shutdown_callback = new TViewExit.ShutdownCallbackDelegate(KillDebugForm);
-                TViewExit.AddCallback(this._shutdown_callback);
-                // Release whichever thread created this as we've set things up for them.
-                System.Threading.Monitor.Pulse(this._sync);
-            }
-
-            // Runs outside the lock so KillDebugForm can take _sync while the window is open.
-            Application.Run(this.DebugForm);  // Blocks until debug form window is closed
-        }
         private void CreateDebugForm()
         {
             // No new debug window is started once shutdown has begun.
@@ -64,13 +47,10 @@ namespace TView
             {
                 // At most one debug form per device.
                 if (this._debug_form != null) return;
-                this._debug_form_thread = new Thread(this.DebugFormThread);
-                this._debug_form_thread.Name = "Debug Form Thread";
-                // The thread starts while the lock is held. It cannot enter its lock until Wait
-                // releases _sync, so the Pulse cannot be missed.
-                this._debug_form_thread.Start();
-                // Wait until debug form has been constructed
-                System.Threading.Monitor.Wait(this._sync);
+                this.DebugForm = new DeviceComDebugForm();
+                // Handle shutdown
+                this._shutdown_callback = new TViewExit.ShutdownCallbackDelegate(KillDebugForm);
+                TViewExit.AddCallback(this._shutdown_callback);
             }
         }
         private void Cleanup()
@@ -218,7 +198,6 @@ namespace TView
         public DeviceData()
         {
             this._no_save = false;
-            this._debug_form_thread = null;
             this._debug_form = null;
             this._sync = new Object();
             this._shutdown_callback = null;
@@ -238,7 +217,6 @@ namespace TView
 
             this._no_save = false;
 
-            this._debug_form_thread = null;
             this._debug_form = null;
             this._sync = new Object();
             this._shutdown_callback = null;

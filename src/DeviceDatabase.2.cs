@@ -377,9 +377,14 @@ namespace TView
         {
             GetRoamingConfiguration();
         }
+        /// <summary>
+        /// Scan threads save as they link devices. Mono writes the file in place, so two saves at
+        /// once leave it empty; they take turns.
+        /// </summary>
         public void SaveConfiguration()
         {
-            SaveRoamingConfiguration();
+            lock (syncRoot)
+                SaveRoamingConfiguration();
         }
 
         private static string BackupRoamingConfiguration()

@@ -856,7 +856,7 @@ namespace TView
         public DeviceSensorData DownloadData(DeviceLinkHandle handle, DeviceDownloadCallbackDelegate block_callback, int port, DateTime start,
                                        int num_samples, DeviceInfo device_info, DeviceSensorInfoList sensor_info)
         {
-            Debug.status("Downloading data from " + DeviceName + " sensor " + (port + 1).ToString() + " starting " + start.ToString("yyyy/MM/dd hh:mm:ss") + " for " + num_samples.ToString() + " samples");
+            Debug.status("Downloading data from " + DeviceName + " sensor " + (port + 1).ToString() + " starting " + start.ToString("yyyy/MM/dd HH:mm:ss") + " for " + num_samples.ToString() + " samples");
 
             try
             {

@@ -232,16 +232,17 @@ namespace TView
                         {
                         }   
                     }
-
-                // If this is an unnamed device, no one else is going to delete it from the device
-                // databse.  We need to do that here.
-                if (device_data.Name == null)
-                    DeviceDatabase.Instance.Remove(device_data.ID);
             }
             finally
             {
                 _mutex.ReleaseMutex();
             }
+
+            // If this is an unnamed device, no one else is going to delete it from the device
+            // databse.  We need to do that here, outside the lock: the removal tells the main
+            // window, which may be waiting for the lock.
+            if (device_data.Name == null)
+                DeviceDatabase.Instance.Remove(device_data.ID);
 
         }
 

@@ -310,9 +310,12 @@ namespace TView
                 // SetVisible.
                 base.Visible = value;
 
+                // Under Mono a change of ShowInTaskbar makes the window again: shown, at a new
+                // place, and with the old window's rows left on top. There the designer's setting
+                // stays.
                 if (value)
                 {
-                    ShowInTaskbar = true;
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) ShowInTaskbar = true;
                     Opacity = 100;
 
                     if (WindowState == System.Windows.Forms.FormWindowState.Minimized)
@@ -323,7 +326,7 @@ namespace TView
                 }
                 else
                 {
-                    ShowInTaskbar = false;
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) ShowInTaskbar = false;
                     Opacity = 0;
                 }
             }

@@ -1282,7 +1282,7 @@ namespace TView
             // clamping.
             if (selected.Date <= lower.Date && selected.TimeOfDay < lower.TimeOfDay)
                 UpdateDateTimePicker(time_picker, lower);
-            else if (selected.Date >= lower.Date && selected.TimeOfDay > upper.TimeOfDay)
+            else if (selected.Date >= upper.Date && selected.TimeOfDay > upper.TimeOfDay)
                 UpdateDateTimePicker(time_picker, upper);
         }
 

@@ -140,7 +140,7 @@ namespace TView
                 AddCallback d = new AddCallback(AddText);
                 textbox.BeginInvoke(d, new object[] { textbox, s });
             }
-            else if (!textbox.IsDisposed) textbox.AppendText(s);
+            else if (!textbox.IsDisposed) lock (DeviceComDebugForm.TextLock) textbox.AppendText(s);
         }
 
         public void AddSendText(string s)
@@ -205,6 +205,7 @@ namespace TView
                 textbox.BeginInvoke(d, new object[] { textbox, count });
             }
             else if (!textbox.IsDisposed)
+            lock (DeviceComDebugForm.TextLock)
             {
                 // A negative count means clear all. Otherwise the oldest count characters are
                 // dropped from the start.

@@ -62,5 +62,20 @@ namespace TView.Tests
                 DownloadDatabase.Instance.Remove(id);
             }
         }
+
+        [Fact]
+        public void DeviceStatusWindowHidesAndShowsAgainInTheSameWindow()
+        {
+            DeviceStatusWindow window = DeviceStatusWindow.Instance;
+            Func<IntPtr> handle = () => (IntPtr)window.Invoke(new Func<IntPtr>(() => window.Handle));
+            IntPtr first = handle();
+            // The Status button shows it, Close hides it; each is queued on the window's thread.
+            window.Visible = true;
+            Assert.Equal(first, handle());
+            Assert.True(window.Visible);
+            window.Visible = false;
+            Assert.Equal(first, handle());
+            Assert.False(window.Visible);
+        }
     }
 }

@@ -38,11 +38,50 @@ namespace TView.Tests
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
+        private static PlotWindow _window;
+
+        /// <summary>
+        /// One main window for the class, made and shown on the UI thread.
+        /// </summary>
+        private static PlotWindow Window
+        {
+            get
+            {
+                if (_window == null)
+                    _window = DeviceStandIn.OnUiThread(() => { PlotWindow w = new PlotWindow(new string[0]); w.Show(); return w; });
+                return _window;
+            }
+        }
+
+        [Fact]
+        public void CustomRangeAcrossMidnightKeepsItsStartAndEnd()
+        {
+            PlotWindow window = Window;
+            DateTime first = new DateTime(2026, 12, 13, 23, 47, 0), last = new DateTime(2026, 12, 14, 1, 52, 0);
+            DateTime start = first, end = new DateTime(2026, 12, 14, 0, 51, 0);
+            string[] pickers = { "start_date_picker", "start_time_picker", "end_date_picker", "end_time_picker" };
+            DateTime[] picked = DeviceStandIn.OnUiThread(() =>
+            {
+                ((RadioButton)Field(window, "customRadioButton")).Checked = true;
+                DateTime[] values = { start, start, end, end };
+                for (int i = 0; i < 4; i++)
+                    ((DateTimePicker)Field(window, pickers[i])).Value = values[i];
+                // The device's samples run from 23:47 to 01:52; the user's picks lie inside.
+                window.GetType().GetMethod("UpdateDateTimePickers", BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(DateTime), typeof(DateTime) }, null).Invoke(window, new object[] { first, last });
+                DateTime[] result = new DateTime[4];
+                for (int i = 0; i < 4; i++)
+                    result[i] = ((DateTimePicker)Field(window, pickers[i])).Value;
+                return result;
+            });
+            Assert.Equal(start, picked[0].Date + picked[1].TimeOfDay);
+            Assert.Equal(end, picked[2].Date + picked[3].TimeOfDay);
+        }
+
         [Fact]
         public void RemovingPlotsRemovesExactlyTheChosenCurves()
         {
             int device = DeviceStandIn.Link("127.0.0.1");
-            PlotWindow window = DeviceStandIn.OnUiThread(() => { PlotWindow w = new PlotWindow(new string[0]); w.Show(); return w; });
+            PlotWindow window = Window;
             ChartData chart = DeviceStandIn.OnUiThread(() => (ChartData)window.GetType().GetProperty("SelectedChart", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window, null));
             DeviceStandIn.Download(device, chart);
             List<string> before = chart.GetCompleteCurveNames();

@@ -73,6 +73,65 @@ namespace TView.Tests
             Assert.Equal("123456", found.SerialNumber);
         }
 
+        private static int SaveFailures()
+        {
+            string file = Path.GetTempFileName();
+            TViewDiagnosticsWindow.AppendAllText(file);
+            string[] parts = File.ReadAllText(file).Split(new string[] { "Unable to save device database config file" }, StringSplitOptions.None);
+            File.Delete(file);
+            return parts.Length - 1;
+        }
+
+        [Fact]
+        public void DeviceListSurvivesSavesFromSeveralScanThreadsAtOnce()
+        {
+            int id = DeviceStandIn.Link("127.0.0.1");
+            int failures = SaveFailures();
+            System.Threading.Thread[] saves = new System.Threading.Thread[8];
+            for (int i = 0; i < saves.Length; i++)
+            {
+                saves[i] = new System.Threading.Thread(() => { for (int k = 0; k < 5; k++) DeviceDatabase.Instance.SaveConfiguration(); });
+                saves[i].Start();
+            }
+            foreach (System.Threading.Thread save in saves)
+                save.Join();
+            Assert.Equal(failures, SaveFailures());
+
+            DeviceDataElementCollection stored = ReadStore<DeviceDatabaseConfigurationSection>("", "DeviceDatabase").DeviceDatabaseElement;
+            Assert.Equal(DeviceDatabase.Instance.Devices.Count, stored.Count);
+            bool found = false;
+            for (int i = 0; i < stored.Count; i++)
+                found |= stored[i].ID == id;
+            Assert.True(found);
+        }
+
+        [Fact]
+        public void RemovingAnUnnamedDeviceLeavesTheLinksReadableForTheMainWindow()
+        {
+            using (new DeviceStandIn.Second())
+            {
+                int second = DeviceStandIn.Link("127.0.0.3");
+                DeviceData data = DeviceDatabase.Instance.Get(second);
+                Assert.Null(data.Name);
+                // The main window refills its device list on its own thread, which reads the links.
+                bool answered = false;
+                DeviceDatabase.DeviceRemovedEventHandler removed = (sender, removed_id) =>
+                    answered = System.Threading.Tasks.Task.Run(() => DeviceLinkDatabase.Instance.Get(removed_id)).Wait(10000);
+                DeviceDatabase.Instance.DeviceRemoved += removed;
+                try
+                {
+                    // As the scan does when the device's address leaves the scan list.
+                    DeviceLinkDatabase.Instance.Remove(data);
+                }
+                finally
+                {
+                    DeviceDatabase.Instance.DeviceRemoved -= removed;
+                }
+                Assert.True(answered);
+                Assert.Null(DeviceDatabase.Instance.Get(second));
+            }
+        }
+
         [Fact]
         public void DeletingADeviceRemovesOnlyItsOwnLink()
         {
