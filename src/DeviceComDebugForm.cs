@@ -368,7 +368,8 @@ namespace TView
 
         /// <summary>
         /// Opacity and ShowInTaskbar are set together with Visible, so the form cannot show in the
-        /// taskbar while invisible. Showing and hiding make the text boxes' windows again.
+        /// taskbar while invisible. The first showing makes the text boxes' windows, which scroll
+        /// to the text already in them.
         /// </summary>
         public bool FormVisible
         {

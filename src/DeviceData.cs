@@ -34,15 +34,20 @@ namespace TView
             }
         }
         /// <summary>
-        /// Creates the debug window on the calling thread. It has no window handle until it is
-        /// first shown, which happens on the main window's thread, where it then runs. Under Mono
-        /// every thread with a message loop reads the X server's events for every window, so a
-        /// loop of its own per device raced the program's other windows.
+        /// Creates the debug window on the main thread, where it also runs once the user opens it;
+        /// until then it has no window handle. Under Mono every thread with a message loop reads
+        /// the X server's events for every window, so a loop of its own per device raced the
+        /// program's other windows.
         /// </summary>
         private void CreateDebugForm()
         {
             // No new debug window is started once shutdown has begun.
-            if (TViewExit.ShuttingDown) return;
+            if (TViewExit.ShuttingDown || this._debug_form != null) return;
+            if (Program.MainThread != null && Program.MainThread.InvokeRequired)
+            {
+                Program.MainThread.Invoke(new MethodInvoker(CreateDebugForm));
+                return;
+            }
             lock (this._sync)
             {
                 // At most one debug form per device.

@@ -265,8 +265,10 @@ namespace TView
         {
             if (deviceComboBox.InvokeRequired)
             {
+                // Queued, not waited for: the device database raises its events with its lock
+                // held, and filling the list reads the database.
                 FillDeviceComboBoxDelegate d = new FillDeviceComboBoxDelegate(FillDeviceComboBox);
-                deviceComboBox.Invoke(d, new object[] { selected_device_data_id });
+                deviceComboBox.BeginInvoke(d, new object[] { selected_device_data_id });
                 return;
             }
 

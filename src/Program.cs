@@ -7,6 +7,13 @@ namespace TView
   static class Program
     {
         /// <summary>
+        /// A control of the main thread, made before the device scans start. Device threads make
+        /// their windows through it: under Mono, text laid out on two threads at once corrupts the
+        /// text renderer's memory.
+        /// </summary>
+        internal static Control MainThread;
+
+        /// <summary>
         /// Every step is wrapped on its own so that a failure in logging, the dialog or the save
         /// still reaches the shutdown callbacks.
         /// </summary>
@@ -102,6 +109,8 @@ namespace TView
             DownloadDatabase.Instantiate();
             DevicePortRangesToScanDatabase.Instantiate();
 
+            MainThread = new Control();
+            MainThread.CreateControl();
             DevicePortScan.Instantiate();
             EmailAlertThread.Instantiate();
 

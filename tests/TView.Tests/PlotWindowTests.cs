@@ -78,6 +78,34 @@ namespace TView.Tests
         }
 
         [Fact]
+        public void WindowAnswersWhenAnUnnamedDeviceIsRemovedWhileItReadsTheDevices()
+        {
+            PlotWindow window = Window;
+            using (new DeviceStandIn.Second())
+            {
+                DeviceData data = DeviceDatabase.Instance.Get(DeviceStandIn.Link("127.0.0.3"));
+                // While the removal holds the database's lock, the window starts reading the links
+                // and the devices, as refilling its device list does.
+                DeviceDatabase.DeviceRemovedEventHandler removing = (sender, id) =>
+                {
+                    window.BeginInvoke(new MethodInvoker(() => { DeviceLinkDatabase.Instance.Get(id); DeviceDatabase.Instance.Get(id); }));
+                    System.Threading.Thread.Sleep(500);
+                };
+                DeviceDatabase.Instance.DeviceRemoving += removing;
+                try
+                {
+                    // As the scan does when the device's address leaves the scan list.
+                    Assert.True(System.Threading.Tasks.Task.Run(() => DeviceLinkDatabase.Instance.Remove(data)).Wait(10000));
+                }
+                finally
+                {
+                    DeviceDatabase.Instance.DeviceRemoving -= removing;
+                }
+                Assert.True(DeviceStandIn.OnUiThread(() => DeviceDatabase.Instance.Get(data.ID) == null));
+            }
+        }
+
+        [Fact]
         public void RemovingPlotsRemovesExactlyTheChosenCurves()
         {
             int device = DeviceStandIn.Link("127.0.0.1");
