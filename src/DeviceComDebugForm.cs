@@ -354,8 +354,8 @@ namespace TView
 
         /// <summary>
         /// Under Mono a text box that scrolls waits for an X event that the message loop of another
-        /// UI thread (the Device Status window's) may take first, and then waits for ever. Holding
-        /// Mono's X lock keeps that loop out until the text box is done.
+        /// UI thread may take first, and then waits for ever. Holding Mono's X lock keeps any such
+        /// loop out until the text box is done.
         /// </summary>
         internal static object TextLock
         {

@@ -468,6 +468,10 @@ namespace TView
                         {
                         }
                     }
+                    // A connection that the device opened outlives Close; its receive thread
+                    // would keep the program alive after exit.
+                    if (_stream is TViewIPPortStream)
+                        ((TViewIPPortStream)_stream).Disconnect();
                 }
                 finally
                 {

@@ -133,7 +133,7 @@ namespace TView
                         {
                             lock (status_custom_param)
                             {
-                                if (status_custom_param.Abort)
+                                if (status_custom_param.Abort || _abort)
                                     break;
                             }
 

@@ -70,6 +70,19 @@ namespace TView
         /// </summary>
         private static void CreateDeviceStatusForm()
         {
+            // Under Mono every thread with a message loop reads the X server's events for every
+            // window, and a text box that scrolls waits for one of them. There the window is made
+            // on the main thread and runs on its loop.
+            if (instance == null && Environment.OSVersion.Platform == PlatformID.Unix && Program.MainThread != null)
+            {
+                if (Program.MainThread.InvokeRequired)
+                    Program.MainThread.Invoke(new MethodInvoker(CreateDeviceStatusForm));
+                else
+                {
+                    instance = new DeviceStatusWindow();
+                    instance.Show();
+                }
+            }
             if (instance == null)
             {
                 lock (syncRoot)

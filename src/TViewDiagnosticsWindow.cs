@@ -18,7 +18,8 @@ namespace TView
 
         private TextBox logTextBox;
         private Timer refreshTimer;
-        private volatile bool _log_changed;
+        private volatile int _new_lines;
+        private int _box_lines;
 
         public static void debug(string text)
         {
@@ -66,10 +67,13 @@ namespace TView
             // Closing disposes the window; Show makes a new one. Under Mono a hidden text box that
             // holds text can hang while its window is mapped again.
             FormClosed += delegate { refreshTimer.Stop(); _log.EntryWritten -= log_Changed; };
-            _log_changed = true;
+            // The first refresh shows every line the log holds.
+            _new_lines = NUM_LINES;
             _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
             // Lines can arrive many times a second from any thread, so the text follows the log
-            // on a timer of the window's own thread.
+            // on a timer of the window's own thread, which adds only the lines that are new:
+            // laying out the whole log again each time kept that thread, and downloads waiting
+            // on it, busy.
             refreshTimer = new Timer();
             refreshTimer.Interval = 500;
             refreshTimer.Tick += new EventHandler(refreshTimer_Tick);
@@ -77,19 +81,36 @@ namespace TView
         }
 
         /// <summary>
-        /// Raised inside the log's lock on the writer's thread, so it only marks the text stale.
+        /// Raised inside the log's lock on the writer's thread, so it only counts the new line.
         /// </summary>
         private void log_Changed(object sender)
         {
-            _log_changed = true;
+            _new_lines++;
         }
 
+        /// <summary>
+        /// Appends the new lines, oldest first. A box grown to twice the log's length starts again
+        /// from the lines the log still holds.
+        /// </summary>
         private void refreshTimer_Tick(object sender, EventArgs e)
         {
-            if (!_log_changed || !Visible)
+            if (_new_lines == 0 || !Visible)
                 return;
-            _log_changed = false;
-            ShowLog(logTextBox, _log);
+            bool refill = _box_lines + _new_lines > 2 * NUM_LINES;
+            string[] lines;
+            lock (_log.SynchronizingObject)
+            {
+                int count = refill ? _log.Entries.Count : Math.Min(_new_lines, _log.Entries.Count);
+                lines = _log.Entries.GetRange(_log.Entries.Count - count, count).ToArray();
+                _new_lines = 0;
+            }
+            if (refill)
+            {
+                logTextBox.Clear();
+                _box_lines = 0;
+            }
+            _box_lines += lines.Length;
+            logTextBox.AppendText(String.Join(Environment.NewLine, lines) + Environment.NewLine);
         }
 
         /// <summary>

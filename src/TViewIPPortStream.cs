@@ -113,6 +113,16 @@ namespace TView
 		}
 
         /// <summary>
+        /// Ends a connection that the device opened, which Close leaves open, together with its
+        /// receive thread.
+        /// </summary>
+        public void Disconnect()
+        {
+            _always_open = false;
+            Close();
+        }
+
+        /// <summary>
         /// Send data over the network.
         /// </summary>
         /// <param name="data">
