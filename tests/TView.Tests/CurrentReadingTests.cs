@@ -66,6 +66,9 @@ namespace TView.Tests
         [Fact]
         public void DeviceStatusWindowHidesAndShowsAgainInTheSameWindow()
         {
+            // Under Mono it runs on the main thread's loop: a loop of its own took the X events
+            // that the main window's scrolling text boxes waited for.
+            Assert.False(DeviceStandIn.OnUiThread(() => DeviceStatusWindow.Instance.InvokeRequired));
             DeviceStatusWindow window = DeviceStatusWindow.Instance;
             Func<IntPtr> handle = () => (IntPtr)window.Invoke(new Func<IntPtr>(() => window.Handle));
             IntPtr first = handle();

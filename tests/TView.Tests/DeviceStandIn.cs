@@ -96,7 +96,8 @@ namespace TView.Tests
 
         /// <summary>
         /// Runs the call on a thread with a message loop, as the program's own windows do, so that
-        /// charts made there can be updated from the download threads.
+        /// charts made there can be updated from the download threads. Like the program's main
+        /// thread, it is where the devices' windows are made.
         /// </summary>
         public static T OnUiThread<T>(Func<T> call)
         {
@@ -107,6 +108,7 @@ namespace TView.Tests
                 {
                     _ui = new System.Windows.Forms.Control();
                     _ui.CreateControl();
+                    typeof(DeviceLink).Assembly.GetType("TView.Program").GetField("MainThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, _ui);
                     ready.Set();
                     System.Windows.Forms.Application.Run();
                 });

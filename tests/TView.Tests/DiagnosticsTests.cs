@@ -37,6 +37,40 @@ namespace TView.Tests
         }
 
         [Fact]
+        public void OpenDiagnosticsWindowAddsTheNewLinesToThoseItShows()
+        {
+            string marker = Guid.NewGuid().ToString();
+            Debug.log("first " + marker);
+            System.Windows.Forms.Form window = DeviceStandIn.OnUiThread(() =>
+            {
+                TViewDiagnosticsWindow.Show();
+                return (System.Windows.Forms.Form)typeof(TViewDiagnosticsWindow).GetField("_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            });
+            Func<string, string> shown = line =>
+            {
+                for (int i = 0; i < 100; i++, System.Threading.Thread.Sleep(100))
+                {
+                    string text = DeviceStandIn.OnUiThread(() => window.Controls[0].Text);
+                    if (text.Contains(line)) return text;
+                }
+                return "";
+            };
+            try
+            {
+                string before = shown("first " + marker);
+                Debug.log("second " + marker);
+                string after = shown("second " + marker);
+                // The window follows the log: what it showed stays, the new line comes after it.
+                Assert.StartsWith(before, after);
+                Assert.Contains("first " + marker, before);
+            }
+            finally
+            {
+                DeviceStandIn.OnUiThread(() => { window.Close(); return 0; });
+            }
+        }
+
+        [Fact]
         public void LoggedLineReachesTheDiagnosticsFile()
         {
             string file = Path.GetTempFileName();
