@@ -17,7 +17,7 @@ namespace TView
         private ChartData _chart;
         private TViewEventLog _log;
         private Panel chartPanel;
-        private TextBox logTextBox;
+        private ListBox logListBox;
         private bool _refresh_pending;
         private volatile bool _shown;
 
@@ -51,14 +51,11 @@ namespace TView
 
             chartPanel = new Panel();
             chartPanel.Dock = DockStyle.Fill;
-            logTextBox = new TextBox();
-            logTextBox.Multiline = true;
-            logTextBox.ReadOnly = true;
-            logTextBox.ScrollBars = ScrollBars.Both;
-            logTextBox.Dock = DockStyle.Bottom;
-            logTextBox.Height = 150;
+            logListBox = TViewDiagnosticsWindow.NewLogBox();
+            logListBox.Dock = DockStyle.Bottom;
+            logListBox.Height = 150;
             Controls.Add(chartPanel);
-            Controls.Add(logTextBox);
+            Controls.Add(logListBox);
             ClientSize = new Size(760, 560);
             Text = "Device Status: " + DeviceDatabase.Instance.DeviceName(device_data_id);
 
@@ -72,8 +69,7 @@ namespace TView
                 _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
                 _log.EntryDeleted += new TViewEventLog.EntryDeletedDelegate(log_Changed);
             }
-            // Filled once shown: under Mono a text box that scrolls before its window is mapped
-            // waits for the X server forever.
+            // Filled once shown, when the chart has its size.
             Shown += delegate
             {
                 _shown = true;
@@ -112,7 +108,7 @@ namespace TView
         {
             _refresh_pending = false;
             if (_log != null)
-                TViewDiagnosticsWindow.ShowLog(logTextBox, _log);
+                TViewDiagnosticsWindow.ShowLog(logListBox, _log);
         }
     }
 }

@@ -16,10 +16,9 @@ namespace TView
         private static TViewEventLog _log = new TViewEventLog(NUM_LINES);
         private static TViewDiagnosticsWindow _window = null;
 
-        private TextBox logTextBox;
+        private ListBox logListBox;
         private Timer refreshTimer;
         private volatile int _new_lines;
-        private int _box_lines;
 
         public static void debug(string text)
         {
@@ -55,13 +54,8 @@ namespace TView
 
         private TViewDiagnosticsWindow()
         {
-            logTextBox = new TextBox();
-            logTextBox.Multiline = true;
-            logTextBox.ReadOnly = true;
-            logTextBox.ScrollBars = ScrollBars.Both;
-            logTextBox.WordWrap = false;
-            logTextBox.Dock = DockStyle.Fill;
-            Controls.Add(logTextBox);
+            logListBox = NewLogBox();
+            Controls.Add(logListBox);
             ClientSize = new Size(800, 400);
             Text = "TView Diagnostics";
             // Closing disposes the window; Show makes a new one. Under Mono a hidden text box that
@@ -70,10 +64,10 @@ namespace TView
             // The first refresh shows every line the log holds.
             _new_lines = NUM_LINES;
             _log.EntryWritten += new TViewEventLog.EntryWrittenDelegate(log_Changed);
-            // Lines can arrive many times a second from any thread, so the text follows the log
+            // Lines can arrive many times a second from any thread, so the list follows the log
             // on a timer of the window's own thread, which adds only the lines that are new:
-            // laying out the whole log again each time kept that thread, and downloads waiting
-            // on it, busy.
+            // showing the whole log again each time kept that thread, and downloads waiting on
+            // it, busy.
             refreshTimer = new Timer();
             refreshTimer.Interval = 500;
             refreshTimer.Tick += new EventHandler(refreshTimer_Tick);
@@ -89,36 +83,45 @@ namespace TView
         }
 
         /// <summary>
-        /// Appends the new lines, oldest first. A box grown to twice the log's length starts again
-        /// from the lines the log still holds.
+        /// Appends the new lines, oldest first, drops those the log no longer holds, and shows the
+        /// newest.
         /// </summary>
         private void refreshTimer_Tick(object sender, EventArgs e)
         {
             if (_new_lines == 0 || !Visible)
                 return;
-            bool refill = _box_lines + _new_lines > 2 * NUM_LINES;
             string[] lines;
             lock (_log.SynchronizingObject)
             {
-                int count = refill ? _log.Entries.Count : Math.Min(_new_lines, _log.Entries.Count);
+                int count = Math.Min(_new_lines, _log.Entries.Count);
                 lines = _log.Entries.GetRange(_log.Entries.Count - count, count).ToArray();
                 _new_lines = 0;
             }
-            if (refill)
-            {
-                logTextBox.Clear();
-                _box_lines = 0;
-            }
-            _box_lines += lines.Length;
-            logTextBox.AppendText(String.Join(Environment.NewLine, lines) + Environment.NewLine);
+            logListBox.BeginUpdate();
+            logListBox.Items.AddRange(lines);
+            while (logListBox.Items.Count > NUM_LINES)
+                logListBox.Items.RemoveAt(0);
+            logListBox.EndUpdate();
+            logListBox.TopIndex = logListBox.Items.Count - 1;
         }
 
         /// <summary>
-        /// Fills the text box with the log's lines, newest first, so that the box never scrolls:
-        /// under Mono a text box that scrolls while another UI thread reads the X server's events
-        /// can wait for ever.
+        /// A list, not a text box, shows a log: under Mono a text box measures every character of
+        /// every line it is given, some milliseconds a line, on the thread that all windows share.
         /// </summary>
-        internal static void ShowLog(TextBox box, TViewEventLog log)
+        internal static ListBox NewLogBox()
+        {
+            ListBox box = new ListBox();
+            box.HorizontalScrollbar = true;
+            box.IntegralHeight = false;
+            box.Dock = DockStyle.Fill;
+            return box;
+        }
+
+        /// <summary>
+        /// Fills the list with the log's lines, newest first, so that the newest shows at the top.
+        /// </summary>
+        internal static void ShowLog(ListBox box, TViewEventLog log)
         {
             string[] lines;
             lock (log.SynchronizingObject)
@@ -126,7 +129,10 @@ namespace TView
                 lines = log.Entries.ToArray();
             }
             Array.Reverse(lines);
-            box.Text = String.Join(Environment.NewLine, lines);
+            box.BeginUpdate();
+            box.Items.Clear();
+            box.Items.AddRange(lines);
+            box.EndUpdate();
         }
     }
 }

@@ -37,36 +37,36 @@ namespace TView.Tests
         }
 
         [Fact]
-        public void OpenDiagnosticsWindowAddsTheNewLinesToThoseItShows()
+        public void OpenDiagnosticsWindowFollowsTheLog()
         {
             string marker = Guid.NewGuid().ToString();
             Debug.log("first " + marker);
-            System.Windows.Forms.Form window = DeviceStandIn.OnUiThread(() =>
+            System.Windows.Forms.ListBox box = DeviceStandIn.OnUiThread(() =>
             {
                 TViewDiagnosticsWindow.Show();
-                return (System.Windows.Forms.Form)typeof(TViewDiagnosticsWindow).GetField("_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                return (System.Windows.Forms.ListBox)((System.Windows.Forms.Form)typeof(TViewDiagnosticsWindow).GetField("_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Controls[0];
             });
-            Func<string, string> shown = line =>
+            Func<string, System.Collections.Generic.List<string>> shown = line =>
             {
                 for (int i = 0; i < 100; i++, System.Threading.Thread.Sleep(100))
                 {
-                    string text = DeviceStandIn.OnUiThread(() => window.Controls[0].Text);
-                    if (text.Contains(line)) return text;
+                    var items = DeviceStandIn.OnUiThread(() => new System.Collections.Generic.List<string>(System.Linq.Enumerable.Cast<string>(box.Items)));
+                    if (items.Exists(item => item.EndsWith(line))) return items;
                 }
-                return "";
+                return new System.Collections.Generic.List<string>();
             };
             try
             {
-                string before = shown("first " + marker);
+                shown("first " + marker);
                 Debug.log("second " + marker);
-                string after = shown("second " + marker);
-                // The window follows the log: what it showed stays, the new line comes after it.
-                Assert.StartsWith(before, after);
-                Assert.Contains("first " + marker, before);
+                var after = shown("second " + marker);
+                // The new line comes after those already shown.
+                int first = after.FindIndex(item => item.EndsWith("first " + marker));
+                Assert.InRange(first, 0, after.FindIndex(item => item.EndsWith("second " + marker)) - 1);
             }
             finally
             {
-                DeviceStandIn.OnUiThread(() => { window.Close(); return 0; });
+                DeviceStandIn.OnUiThread(() => { box.FindForm().Close(); return 0; });
             }
         }
 
