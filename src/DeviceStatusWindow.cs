@@ -284,8 +284,9 @@ namespace TView
             FormClosing += new FormClosingEventHandler(DeviceStatusWindow_FormClosing);
 
             Visible = false;
-            // Application.Run shows the form. Opacity 0 keeps it out of sight on Windows but not
-            // on an X display without a compositor, so a form meant hidden is hidden once shown.
+            // Application.Run (under Mono, Show) shows the form. Opacity 0 keeps it out of sight on
+            // Windows but not on an X display without a compositor, so a form meant hidden is
+            // hidden once shown.
             Shown += delegate { if (Opacity == 0) base.Visible = false; };
 
             UpdateFilters();

@@ -58,8 +58,7 @@ namespace TView
             Controls.Add(logListBox);
             ClientSize = new Size(800, 400);
             Text = "TView Diagnostics";
-            // Closing disposes the window; Show makes a new one. Under Mono a hidden text box that
-            // holds text can hang while its window is mapped again.
+            // Closing disposes the window; Show makes a new one.
             FormClosed += delegate { refreshTimer.Stop(); _log.EntryWritten -= log_Changed; };
             // The first refresh shows every line the log holds.
             _new_lines = NUM_LINES;
