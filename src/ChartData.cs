@@ -394,7 +394,7 @@ namespace TView
         private void SetGraphTitle() {
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired) {
                 SetGraphTitleDelegate callback = new SetGraphTitleDelegate(SetGraphTitle);
-                this.ZedGraph.Parent.Invoke(callback);
+                this.ZedGraph.Parent.BeginInvoke(callback);
             } else {
                 _zgc_mutex.WaitOne();
                 try {
@@ -450,7 +450,9 @@ namespace TView
         /// <summary>
         /// Recomputes Start as the earliest start among the curves and repaints. When rescale_axis
         /// is true, the axes are also recalculated. Nothing happens while the control has no
-        /// parent.
+        /// parent. A call from another thread is queued to the UI thread and does not wait for it,
+        /// as SetGraphTitle's is: saving a schedule's chart calls both while holding its file
+        /// lock, which the UI thread may be waiting for when it stops the schedule.
         /// </summary>
         public void Redraw(bool rescale_axis) {
             if (this.ZedGraph.Parent == null)
@@ -458,7 +460,7 @@ namespace TView
 
             if (this.ZedGraph.Parent.InvokeRequired) {
                 RedrawDelegate callback = new RedrawDelegate(Redraw);
-                this.ZedGraph.Parent.Invoke(callback, rescale_axis);
+                this.ZedGraph.Parent.BeginInvoke(callback, rescale_axis);
             } else {
                 // With no curves, a rescale also clears the zoom history and drops Start, so the
                 // next curve to be added sets it.

@@ -2438,7 +2438,13 @@ namespace TView
                         {
                             Monitor.Exit(_current_action_lock);
                         }
-                        _thread.Join(3000); // If 3 seconds ins't enough, fall back to the mean Thread.Abort() call
+                        // On the main thread the wait keeps running what the thread hands that
+                        // thread (under Mono a Device Status detail window shows the chart
+                        // there), so the chart update under way can finish.
+                        bool on_main_thread = Program.MainThread != null && !Program.MainThread.InvokeRequired;
+                        Stopwatch waited = Stopwatch.StartNew();
+                        while (!_thread.Join(on_main_thread ? 20 : 3000) && waited.ElapsedMilliseconds < 3000) // If 3 seconds ins't enough, fall back to the mean Thread.Abort() call
+                            System.Windows.Forms.Application.DoEvents();
                         if (_thread.IsAlive)
                         {
                             Debug.log("CurrentReadingThread didn't join after 3 seconds.  Doing hard abort.");

@@ -260,8 +260,19 @@ namespace TView
             }
         }
 
+        private delegate void AddToGraphDelegate(ChartData chart, Color color, string name, bool IsY2Axis, int YAxisIndex);
+        /// <summary>
+        /// Like PushNewPoints, a call from another thread runs on the chart's UI thread, so the
+        /// mutex is never held while waiting for that thread (which may itself wait for the mutex,
+        /// as saving the chart does).
+        /// </summary>
         public void AddToGraph(ChartData chart, Color color, string name, bool IsY2Axis, int YAxisIndex)
         {
+            if (chart.InvokeRequired)
+            {
+                chart.Invoke(new AddToGraphDelegate(AddToGraph), new object[] { chart, color, name, IsY2Axis, YAxisIndex });
+                return;
+            }
             NewPointsMutex.WaitOne();
             Line = chart.AddCurveSegment(
                 name,
@@ -273,8 +284,14 @@ namespace TView
             NewPointsMutex.ReleaseMutex();
         }
 
+        private delegate void RemoveFromChartDelegate(ChartData chart);
         public void RemoveFromChart(ChartData chart)
         {
+            if (chart != null && chart.InvokeRequired)
+            {
+                chart.Invoke(new RemoveFromChartDelegate(RemoveFromChart), new object[] { chart });
+                return;
+            }
             NewPointsMutex.WaitOne();
             chart.RemoveCurveSegment(Line);
             Line = null;
