@@ -55,8 +55,7 @@ namespace TView.Tests
         public void ExitLetsTheScheduleFinishDrawingTheSamplesUnderWay()
         {
             int device = DeviceStandIn.Link("127.0.0.1");
-            DeviceStandIn.OnUiThread(() => typeof(UserInfo).GetMethod("skipButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(UserInfo.Instance, new object[] { null, EventArgs.Empty }));
+            DeviceStandIn.SkipUserPrompt();
             DownloadSchedule schedule = new DownloadSchedule();
             schedule.DeviceDataID = device;
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tview-exit-" + Guid.NewGuid().ToString("N"))).FullName;

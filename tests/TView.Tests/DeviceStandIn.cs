@@ -69,6 +69,15 @@ namespace TView.Tests
             return handle.DeviceData.ID;
         }
 
+        /// <summary>
+        /// The user skips the start-up prompt; until then a schedule holds its next file back.
+        /// </summary>
+        public static void SkipUserPrompt()
+        {
+            OnUiThread(() => typeof(UserInfo).GetMethod("skipButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(UserInfo.Instance, new object[] { null, EventArgs.Empty }));
+        }
+
         public static ChartData NewChart(string title)
         {
             return new ChartData(title, 0, 0, 600, 400, false, ZedGraph.LegendPos.Bottom, System.Drawing.Color.White);

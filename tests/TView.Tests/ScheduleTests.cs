@@ -55,9 +55,7 @@ namespace TView.Tests
             string folder = Path.Combine(Path.GetTempPath(), "tview-schedule-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             int device = DeviceStandIn.Link("127.0.0.1");
-            // The user skips the start-up prompt; until then a schedule holds its next file back.
-            DeviceStandIn.OnUiThread(() => typeof(UserInfo).GetMethod("skipButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(UserInfo.Instance, new object[] { null, EventArgs.Empty }));
+            DeviceStandIn.SkipUserPrompt();
             // Schedules are made on the program's UI thread, which draws their charts.
             int id = DeviceStandIn.OnUiThread(() => DownloadDatabase.Instance.Add(NewSchedule(device, Path.Combine(folder, "Lab.txv"))));
             try
