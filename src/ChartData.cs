@@ -1503,7 +1503,7 @@ namespace TView
                 file_info_text = Filename;
                 if (Modified)
                     file_info_text += ", with unsaved changes";
-                file_info = new TextObj(file_info_text, 0, pos, CoordType.AxisXYScale, AlignH.Left, AlignV.Top);
+                file_info = new TextObj(file_info_text, 0, pos, CoordType.PaneFraction, AlignH.Left, AlignV.Top);
                 pos += spacing;
                 file_info.FontSpec.Size = font_size;
                 this.ZedGraph.MasterPane.GraphObjList.Add(file_info);
@@ -1522,7 +1522,7 @@ namespace TView
                 } else
                     file_info_text = "Signature not verified";
 
-                signature_text = new TextObj(file_info_text, 0, pos, CoordType.AxisXYScale, AlignH.Left, AlignV.Top);
+                signature_text = new TextObj(file_info_text, 0, pos, CoordType.PaneFraction, AlignH.Left, AlignV.Top);
                 pos += spacing;
                 signature_text.FontSpec.Size = font_size;
                 this.ZedGraph.MasterPane.GraphObjList.Add(signature_text);
@@ -1530,7 +1530,7 @@ namespace TView
 
             TextObj timestamp = null;
             if (Properties.Settings.Default.ChartPrintDrawTimestamp) {
-                timestamp = new TextObj("Printed on " + DateTime.Now.ToString(), 0, pos, CoordType.AxisXYScale, AlignH.Left, AlignV.Top);
+                timestamp = new TextObj("Printed on " + DateTime.Now.ToString(), 0, pos, CoordType.PaneFraction, AlignH.Left, AlignV.Top);
                 pos += spacing;
                 timestamp.FontSpec.Size = font_size;
                 this.ZedGraph.MasterPane.GraphObjList.Add(timestamp);
