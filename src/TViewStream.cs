@@ -148,10 +148,22 @@ namespace TView
             AddText(_send_textbox, s);
         }
 
+        delegate void AddReceiveCallback(byte[] buffer, int offset, int size);
         public void AddReceiveText(byte[] buffer, int offset, int size)
         {
             byte[] temp;
             int i;
+            TextBox textbox = _receive_textbox;
+
+            // From another thread the copied chunk is recorded on the box's thread, in turn with
+            // the moves and clears queued there, so the list and the box change in the same order.
+            if ((textbox != null) && textbox.InvokeRequired)
+            {
+                temp = new byte[size];
+                Array.Copy(buffer, offset, temp, 0, size);
+                textbox.BeginInvoke(new AddReceiveCallback(AddReceiveText), new object[] { temp, 0, size });
+                return;
+            }
 
             // record everything that's added to the receive text box
             // (so that it can be rebuilt if the user connects to
@@ -231,8 +243,17 @@ namespace TView
             RemoveText(_receive_textbox, 3 * count);
         }
 
+        delegate void ClearReceiveCallback();
         public void ClearReceiveText()
         {
+            TextBox textbox = _receive_textbox;
+
+            // As in AddReceiveText, the list is emptied on the box's thread.
+            if ((textbox != null) && textbox.InvokeRequired)
+            {
+                textbox.BeginInvoke(new ClearReceiveCallback(ClearReceiveText));
+                return;
+            }
             RemoveReceiveText(-1);
 
             lock (_receive_buffer_lock) {

@@ -37,6 +37,38 @@ namespace TView.Tests
         }
 
         [Fact]
+        public void OpenWindowShowsTheLastReplyOfRequestsSentBackToBack()
+        {
+            // A device of its own, so the first device's window stays without a handle.
+            using (new DeviceStandIn.Second())
+            {
+                int id = DeviceStandIn.Link("127.0.0.3");
+                DeviceData device = DeviceStandIn.OnUiThread(() => { DeviceData data = DeviceDatabase.Instance.Get(id); data.DebugFormVisible = true; return data; });
+                Func<string, System.Windows.Forms.TextBox> box = name => (System.Windows.Forms.TextBox)typeof(DeviceComDebugForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(device.DebugForm);
+                // The window's thread is busy while the alarm settings and what they need are
+                // asked for one request after another, so what the requests queue to it runs after.
+                System.Threading.ManualResetEvent busy = new System.Threading.ManualResetEvent(false);
+                device.DebugForm.BeginInvoke((Action)(() => busy.WaitOne(20000)));
+                try
+                {
+                    TViewDownloadAction action = new TViewDownloadAction(id, null) { DownloadAlarmInfo = true };
+                    action.Execute();
+                    Assert.Null(action.Exception);
+                }
+                finally
+                {
+                    busy.Set();
+                }
+                string[] shown = DeviceStandIn.OnUiThread(() => new string[] { box("headerTextBox").Text, box("chatterTextBox").Text, box("sentTextBox").Text });
+                // Closed for good, so the device's next window has no handle, like one never opened.
+                device.KillDebugForm();
+                Assert.StartsWith("GET /request.htm?A ", shown[2]);
+                Assert.Contains("AC alarm enabled", shown[0]);
+                Assert.Equal("", shown[1]);
+            }
+        }
+
+        [Fact]
         public void OpenDiagnosticsWindowFollowsTheLog()
         {
             string marker = Guid.NewGuid().ToString();
