@@ -251,9 +251,8 @@ namespace TView {
                         li++;
                     } else if (o.GetType() == typeof(TViewAlarmStart)) {
                         while (true) {
-                            if (li >= output.Count) {
-                                throw new Exception("Error while adding alarm start.  Samples ended early.  Please tell ELVORA about this problem.");
-                            }
+                            if (li >= output.Count)
+                                break;
 
                             if (output[li].GetType() == typeof(TViewAlarmStart) ||
                                 output[li].GetType() == typeof(TViewAlarmEnd))
@@ -268,7 +267,7 @@ namespace TView {
                     } else if (o.GetType() == typeof(TViewAlarmEnd)) {
                         while (true) {
                             if (li >= output.Count)
-                                throw new Exception("Error while adding alarm end.  Samples ended early.  Please tell ELVORA about this problem.");
+                                break;
 
                             if (output[li].GetType() == typeof(TViewAlarmStart) ||
                                 output[li].GetType() == typeof(TViewAlarmEnd))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NPOI.HSSF.UserModel;
@@ -99,6 +100,17 @@ namespace TView.Tests
                     .SelectMany(r => r.Cells).Where(c => c.CellType == NPOI.SS.UserModel.CellType.Numeric).Select(c => c.NumericCellValue).ToList();
                 Assert.Contains(numbers, v => v > 18 && v < 24);
             }
+        }
+
+        [Fact]
+        public void XlsTakesAlarmMarksAfterTheLastSampleOfALaterChannel()
+        {
+            txv.write(chart, file);
+            ChartData copy = DeviceStandIn.NewChart("Copy");
+            txv.read(copy, file, "", "");
+            Curve second = copy.Curves.First(c => c.Channel == 1);
+            second.AddDownloadItems(second.End, new List<TViewItem> { new TViewAlarmStart(second.End, 1), new TViewAlarmEnd(second.End, 1) });
+            xls.write(copy, file);
         }
     }
 }
