@@ -276,6 +276,7 @@ namespace TView
                 }
                 chart.IsSignatureValid = true;
                 OutDoc.Save( cs );
+				cs.Close(); // Flush and close the whole stream stack so write errors are reported
 				chart.Filename = filename;
 			}
 			catch ( Exception )
@@ -322,7 +323,7 @@ namespace TView
 			{
 				filename = Path.GetFullPath( filename );
 
-				System.IO.FileStream fs = new FileStream( filename, FileMode.Open );
+				System.IO.FileStream fs = new FileStream( filename, FileMode.Open, FileAccess.Read );
 				// Check header of file to see that it's a TView file
 				if ( !( fs.ReadByte() == Convert.ToByte( 'T' ) ) ) throw new Exception( "Not a valid TXV file" );
 				if ( !( fs.ReadByte() == Convert.ToByte( 'X' ) ) ) throw new Exception( "Not a valid TXV file" );
