@@ -1012,9 +1012,10 @@ namespace TView
                             parameters_changed = true;
                     }
                 }
-                // The schedule goes through null first so that the setter removes the StatusFusion
-                // handlers when no new schedule follows.
-                DownloadSchedule = null;
+                // The schedule is set to null only when no new schedule follows, so that the setter
+                // removes the StatusFusion handlers in that case.
+                if (_new_download_schedule == null)
+                    DownloadSchedule = null;
                 if (_new_download_schedule != null)
                 {
                     DownloadSchedule = _new_download_schedule;
@@ -1419,11 +1420,10 @@ namespace TView
                         continue;
                     // This looks for data newer than the last save, or a sensor start later than
                     // the chart start. Either means the logger holds data that the new credentials
-                    // would sign. The chart check reads channel 0 of the curve without checking it
-                    // for null.
+                    // would sign. The chart check is skipped when channel 0 has no curve.
                     if ((LastUsername != "" || LastPassword != "") && SensorInfoList[port.Port].StartTime > LastSaved[port.Port] ||
                         // LastSaved will always start at 1 / 1 / 1, but SensorInfoList[port.Port].StartTime will be real if there's data
-                        SensorInfoList[port.Port].StartTime > Curves[port.Port][0].Start) // Hack: Catches TView recently wiped
+                        (Curves[port.Port][0] != null && SensorInfoList[port.Port].StartTime > Curves[port.Port][0].Start)) // Hack: Catches TView recently wiped
                     {
                         new_samples = true;
                         break;
@@ -1471,7 +1471,7 @@ namespace TView
             if (download_action.DownloadSensorInfoList)
             {
                 // See if model has changed... currently all values become invalid if device type, sample period or number of channels change.
-                if (Ports != null)
+                if (Ports != null && SensorInfoList != null)
                 {
                     foreach (var p in Ports)
                     {
