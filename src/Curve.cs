@@ -540,7 +540,7 @@ public class Curve : IEnumerable
 	{
 		if (Segments[segment_index].MissingSamples == false) return;
 		// The chart is a UI control, so this reruns itself on the UI thread.
-		if (Chart.InvokeRequired)
+		if (Chart != null && Chart.InvokeRequired)
 		{
 			FixupMissingSegmentDelegate d = new FixupMissingSegmentDelegate(FixupMissingSegment);
 			Chart.Invoke(d, new object[] { segment_index });
