@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace TView
@@ -111,13 +112,13 @@ namespace TView
                                      && Tokens.GetToken(currentLine, 1).Length > 1
                                      && uint.TryParse(Tokens.GetToken(currentLine, 1).Substring(0, Tokens.GetToken(currentLine, 1).Length - 1), out uint channel)
                                      && Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 5) == "<"
-                                     && float.TryParse(Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 4), out float max)
+                                     && float.TryParse(Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 4), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float max)
                                      && Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 3) == "for"
                                      && uint.TryParse(Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 2), out uint maxTime)
                                      && Tokens.GetToken(currentLine, Tokens.NumTokens(currentLine) - 1) == "seconds"
                                      && Tokens.NumTokens(currentLine + 1) >= 6
                                      && Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 5) == ">"
-                                     && float.TryParse(Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 4), out float min)
+                                     && float.TryParse(Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 4), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float min)
                                      && Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 3) == "for"
                                      && uint.TryParse(Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 2), out uint minTime)
                                      && Tokens.GetToken(currentLine + 1, Tokens.NumTokens(currentLine + 1) - 1) == "seconds"))
