@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 
 namespace TView
 {
@@ -138,7 +139,7 @@ namespace TView
 							{
 								try
 								{
-									val.Value = Convert.ToDouble(word);
+									val.Value = Convert.ToDouble(word, CultureInfo.InvariantCulture);
 									if (use_fahrenheit)
 									{
 										// Version must be exactly three dot-separated parts;
