@@ -130,8 +130,8 @@ namespace TView
                         {
                             string[] dateParts = Tokens.GetToken(currentLine, 1).Split('/');
                             string[] timeParts = Tokens.GetToken(currentLine, 2).Split(':');
-                            // The year is taken as written here, with no 2000 added, unlike the
-                            // logging dates below. So "03/04/05" gives year 5.
+                            // The two-digit year is offset by 2000 when the date is built, as with
+                            // the logging dates below. So "03/04/05" gives year 2005.
                             if (dateParts.GetLength(0) == 3 && timeParts.GetLength(0) == 3)
                             {
                                 int year = System.Convert.ToInt32(dateParts[2]);
@@ -148,7 +148,7 @@ namespace TView
                                 {
                                     try
                                     {
-                                        sensorList[portIndex].Calibrated = new DateTime(year, month, day, hour, min, sec);
+                                        sensorList[portIndex].Calibrated = new DateTime(year + 2000, month, day, hour, min, sec);
                                     }
                                     catch 
                                     {
