@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TView
 {
@@ -178,7 +179,7 @@ namespace TView
                             float tempfloat;
                             UInt32 tempinteger;
 
-                            if (!float.TryParse(ti.WaitForNextToken(), out tempfloat) ||
+                            if (!float.TryParse(ti.WaitForNextToken(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempfloat) ||
                                 ti.WaitForNextToken() != "for" ||
                                 !UInt32.TryParse(ti.WaitForNextToken(), out tempinteger) ||
                                 ti.WaitForNextToken() != "seconds")
@@ -199,7 +200,7 @@ namespace TView
                             // The high limit follows ">" in the same "value for N seconds" form.
                             uint higheventsecs;
 
-                            if (!float.TryParse(ti.WaitForNextToken(), out rethigh) ||
+                            if (!float.TryParse(ti.WaitForNextToken(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rethigh) ||
                                 ti.WaitForNextToken() != "for" ||
                                 !UInt32.TryParse(ti.WaitForNextToken(), out higheventsecs) ||
                                 ti.WaitForNextToken() != "seconds")
