@@ -194,7 +194,7 @@ namespace TView
                                                 // These firmware versions give Fahrenheit readings
                                                 // 32 low, so 32 is added back before conversion; a
                                                 // version that fails to parse gets no correction.
-                                                if (major == 2 && minor == 2 && micro <= 17 || minor == 3 && micro <= 0)
+                                                if (major == 2 && (minor == 2 && micro <= 17 || minor == 3 && micro <= 0))
                                                     p.Value += 32;
                                             }
                                             catch { }
