@@ -193,7 +193,7 @@ namespace TView
                 if (token < 0)
                 {
                     line--;
-                    token = info.Tokens.NumTokens(line) - 1;
+                    token = info.Tokens.NumTokens(line);
                 }
                 else
                     break;
@@ -502,12 +502,15 @@ namespace TView
         /// </param>
         protected void DataReceivedComplete(object sender, byte[] data, int offset, int size)
          {
+            HTTPDecoder current_decoder;
             lock (Stream)
             {
                 Stream.MoveReceivedToAscii(size);
+                current_decoder = decoder;
             }
             // Decoding runs on the thread that raised the event, outside the Stream lock.
-            decoder.Received(data, offset, size);
+            if (current_decoder != null)
+                current_decoder.Received(data, offset, size);
         }
 
         protected void decoder_Decoded(byte[] data, int offset, int size)
