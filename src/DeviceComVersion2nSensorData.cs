@@ -685,15 +685,18 @@ namespace TView
         /// </summary>
         void DataReceivedComplete(object sender, byte[] data, int offset, int size)
         {
+            HTTPDecoder current_decoder;
             lock (Stream)
             {
                 Stream.MoveReceivedToBinary(size);
                 Stream.Consume(size);
+                current_decoder = decoder;
             }
 
-            // Called outside the Stream lock. decoder must still be set, so this handler has to be
-            // removed before End() clears it.
-            decoder.Received(data, offset, size);
+            // Called outside the Stream lock. The decoder is read under the lock, and data arriving
+            // after End() has cleared it is dropped.
+            if (current_decoder != null)
+                current_decoder.Received(data, offset, size);
         }
 
         void decoder_Decoded(byte[] data, int offset, int size)
