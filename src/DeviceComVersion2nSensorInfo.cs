@@ -145,7 +145,7 @@ namespace TView
                                 String[] date = Tokens.GetToken(row, 1).Split('/');
                                 String[] time = Tokens.GetToken(row, 2).Split(':');
 
-                                // The calibration year is used as written with no +2000, unlike
+                                // The calibration year gets +2000 when the date is built, like
                                 // the last and first dates below.
                                 if (date.GetLength(0) == 3 && time.GetLength(0) == 3)
                                 {
@@ -165,7 +165,7 @@ namespace TView
                                     {
                                         try
                                         {
-                                            info[device_port].Calibrated = new DateTime(calibrated_year, calibrated_month, calibrated_day,
+                                            info[device_port].Calibrated = new DateTime(calibrated_year + 2000, calibrated_month, calibrated_day,
                                                                                         calibrated_hour, calibrated_minute, calibrated_second);
                                         }
                                         catch

@@ -68,7 +68,7 @@ class Logger:
         out = []
         for port in range(PORTS):
             out += ["%d" % (port + 1), "Model TH-1", "Serial %06d" % (self.serial % 1000 + port + 1),
-                    "%d channels" % CHANNELS, "Calibrated 03/04/2023 10:00:00", "0 points", "0 points",
+                    "%d channels" % CHANNELS, "Calibrated 03/04/23 10:00:00", "0 points", "0 points",
                     "Sampled every 10 seconds", "Stored every %d seconds" % self.store_period,
                     self.stamp(last, "%m/%d/%y"), self.stamp(last, "%H:%M:%S"),
                     self.stamp(self.start, "%m/%d/%y"), self.stamp(self.start, "%H:%M:%S"),

@@ -36,6 +36,7 @@ namespace TView.Tests
             Assert.Equal(2, action.SensorInfoList.Count());
             DeviceSensorInfo port1 = action.SensorInfoList[0];
             Assert.Equal(60, port1.StorePeriod);
+            Assert.Equal(new DateTime(2023, 3, 4, 10, 0, 0), port1.Calibrated);
             Assert.Equal(DeviceChannelType.DEVICE_CHANNEL_TYPE_TEMPERATURE, port1.Channels[0].ChannelType);
             Assert.Equal(DeviceChannelType.DEVICE_CHANNEL_TYPE_HUMIDITY, port1.Channels[1].ChannelType);
             Assert.True(port1.NumSamples() >= 121);
