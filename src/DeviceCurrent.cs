@@ -111,7 +111,7 @@ namespace TView
                     for (int j = 0; j < Values[i].Count; j++)
                     {
                         str += " channel " + j.ToString() + ":";
-                        if (Values[i][j].ValueKnown) str += " " + Values[i][j].Value;
+                        if (Values[i][j] != null && Values[i][j].ValueKnown) str += " " + Values[i][j].Value;
                         else str += " None";
                     }
                     str += "\n";
@@ -123,7 +123,7 @@ namespace TView
                     str += "Sensor " + i.ToString() + ":";
                     for (int j = 0; j < Values[i].Count; j++)
                     {
-                        str += " " + Values[i][j].Alarm.ToString();
+                        str += " " + (Values[i][j] != null ? Values[i][j].Alarm.ToString() : "None");
                     }
                     str += "\n";
                 }
