@@ -104,7 +104,9 @@ namespace TView
 
         public void Remove(string name)
         {
-            BaseRemove(name);
+            int id;
+            if (int.TryParse(name, out id))
+                BaseRemove(id);
         }
 
         public void Clear()
