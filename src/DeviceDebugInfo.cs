@@ -17,7 +17,7 @@ namespace TView
         public override string ToString()
         {
             return "Known: " + Known.ToString() + Environment.NewLine +
-                "Info: " + Info.ToString().Replace("\n",Environment.NewLine);
+                "Info: " + (Info ?? string.Empty).Replace("\n",Environment.NewLine);
         }
     }
 }
