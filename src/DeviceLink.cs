@@ -161,7 +161,7 @@ namespace TView
                         if (_stream != null)
                             Device.Stream = _stream;
                         else
-                            Device.Stream = TViewStreamFactory.GetTViewStream(link_to_kill.DevicePort);
+                            Device.Stream = TViewStreamFactory.GetTViewStream(link_to_kill._device_port);
                     }
                 }
                 catch (Exception)
@@ -257,14 +257,14 @@ namespace TView
                 s++;
                 if (s * timeout > 60000)
                 {   // At 60 seconds, just give up.
-                    Debug.log("Waited for 60 seconds for download on " + Device.Stream.DevicePort.Address + " to abort.  Giving up.");
+                    Debug.log("Waited for 60 seconds for download on " + _device_port.Address + " to abort.  Giving up.");
                     return;
                 }
                 // done holds the elapsed time at the last log line, so a message is written about
                 // once per second of waiting.
                 if (s * timeout - done > 1000)
                 {
-                    Debug.log("Waited for 1 second for download on " + Device.Stream.DevicePort.Address + " to abort");
+                    Debug.log("Waited for 1 second for download on " + _device_port.Address + " to abort");
                     done = s * timeout;
                 }
             }
