@@ -57,9 +57,10 @@ namespace TView
                             MessageQueue.AddMessage(new Message(null, msg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand));
                             // Fallback list holds only DeviceSerialPortRange.AllSerialPorts, the
                             // same default a new file gets.
-                            instance = new DevicePortRangesToScanDatabase();
-                            instance.DevicePortRangesToScan.Add(DeviceSerialPortRange.AllSerialPorts);
-                            instance.SaveConfiguration();
+                            DevicePortRangesToScanDatabase fallback = new DevicePortRangesToScanDatabase();
+                            fallback.DevicePortRangesToScan.Add(DeviceSerialPortRange.AllSerialPorts);
+                            fallback.SaveConfiguration();
+                            instance = fallback;
                         }
                     }
                 }
@@ -388,6 +389,7 @@ namespace TView
                 string section_name = "DevicePortRangesToScanDatabase";
                 System.Configuration.Configuration roamingConfig;
                 DevicePortRangesToScanDatabaseConfigurationSection deviceLinkDBConfig = null;
+                DevicePortRangesToScanDatabase loaded = null;
                 string filename = GetRoamingConfigFilename();
                 try
                 {
@@ -444,18 +446,19 @@ namespace TView
                             roamingConfig.Save(System.Configuration.ConfigurationSaveMode.Modified);
                             System.Configuration.ConfigurationManager.RefreshSection(section_name);
                         }
-                        instance = new DevicePortRangesToScanDatabase();
+                        loaded = new DevicePortRangesToScanDatabase();
                         // Goes through the private setter, which also saves the file.
-                        instance.DevicePortRangesToScan = deviceLinkDBConfig.DevicePortRangesToScanDatabaseElement;
-                        if (instance._delegate != null)
-                            instance._delegate(instance);
+                        loaded.DevicePortRangesToScan = deviceLinkDBConfig.DevicePortRangesToScanDatabaseElement;
+                        if (loaded._delegate != null)
+                            loaded._delegate(loaded);
                         break;
                     }
                     // Replaces each stored element with the object from DevicePortRangeFactory.
                     // For example, a serial range read back from the file comes back as its
                     // specific type.
-                    for (int i = 0; i < instance.DevicePortRangesToScan.Count; i++)
-                        instance.DevicePortRangesToScan[i] = DevicePortRangeFactory.GetDevicePortRange(instance.DevicePortRangesToScan[i]);
+                    for (int i = 0; i < loaded.DevicePortRangesToScan.Count; i++)
+                        loaded.DevicePortRangesToScan[i] = DevicePortRangeFactory.GetDevicePortRange(loaded.DevicePortRangesToScan[i]);
+                    instance = loaded;
 
                 }
                 catch (System.Configuration.ConfigurationErrorsException ex)
