@@ -100,8 +100,10 @@ namespace TView
                                 msg,
                                 "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand));
                             // The constructor leaves Threads null and this path never assigns
-                            // Schedules, so Threads stays null until the Schedules setter runs.
-                            instance = new DownloadDatabase();
+                            // Schedules, so Threads is set to an empty list here.
+                            DownloadDatabase db = new DownloadDatabase();
+                            db.Threads = new List<CurrentReadingThread>();
+                            instance = db;
                             instance.SaveConfiguration();
                         }
                     }
@@ -255,7 +257,7 @@ namespace TView
                     // The edited schedule replaces the stored one and is saved below. Threads[i]
                     // may be null when its thread failed to start.
                     Schedules[i] = ds;
-                    Threads[i].SetupSchedule(ds);
+                    if (Threads[i] != null) Threads[i].SetupSchedule(ds);
                     break;
                 }
             }
@@ -615,10 +617,11 @@ namespace TView
                                 count = userSettings.DownloadDatabaseElement[i].ID + 1;
                     }
 
-                    instance = new DownloadDatabase();
+                    DownloadDatabase db = new DownloadDatabase();
                     // Setting Schedules starts a reading thread for each stored schedule.
-                    instance.Schedules = userSettings.DownloadDatabaseElement;
-                    instance._count = count;
+                    db.Schedules = userSettings.DownloadDatabaseElement;
+                    db._count = count;
+                    instance = db;
                     break;
                 }
             }
