@@ -435,24 +435,28 @@ namespace TView
         private bool MyCertValidationCb(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None) return true;
-            // When chain errors are present, this branch decides alone, even if the name also
-            // mismatches.
+            // When chain errors are present, this branch decides them; a name mismatch is then
+            // still checked below.
             if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
                 if (store.Certificates.Contains(certificate))
                 {
-                    return true; // we already have this certificate
+                    // we already have this certificate
                 }
                 // With no handler attached, an unknown certificate is rejected.
-                if (StoreX509CertificateException != null &&
+                else if (StoreX509CertificateException != null &&
                     StoreX509CertificateException(this, certificate, chain))
                 {
-                    store.Add(new X509Certificate2(certificate));
-                    return true; // treat this certificate like any other
+                    store.Add(new X509Certificate2(certificate)); // treat this certificate like any other
                 }
-                return false;
+                else
+                {
+                    return false;
+                }
+                if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch)
+                    return true;
             }
             if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch)
             {
@@ -460,7 +464,7 @@ namespace TView
                 // overlooked if this computer is within a corporate intranet.
 
                 // Get the security zone for this request
-                Zone z = Zone.CreateFromUrl(((HttpWebRequest)sender).RequestUri.ToString());
+                Zone z = Zone.CreateFromUrl(sender is WebRequest ? ((WebRequest)sender).RequestUri.ToString() : "http://" + this.SmtpServer);
                 if (z.SecurityZone == SecurityZone.Intranet || z.SecurityZone == SecurityZone.MyComputer)
                     // Allow names on the local intranet, or this computer
                     return true;
