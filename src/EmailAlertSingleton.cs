@@ -388,8 +388,10 @@ namespace TView
                     Debug.log("Configuration file is: " + configuration_roaming.FilePath);
 
                     configuration_section = (EmailAlertConfigurationSection)configuration_roaming.GetSection(thisConfigSectionName);
-                    // Saving here creates the file if it did not exist.
-                    configuration_roaming.Save(ConfigurationSaveMode.Modified);
+                    // Saved only when a section was read, so a missing file stays absent for the
+                    // copy of an older version's file below.
+                    if (configuration_section != null)
+                        configuration_roaming.Save(ConfigurationSaveMode.Modified);
                     ConfigurationManager.RefreshSection(thisConfigSectionName);
 
                     if (configuration_section == null)
