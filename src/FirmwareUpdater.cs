@@ -172,9 +172,10 @@ namespace TView
         /// </summary>
         private void kill_process()
         {
+            System.Diagnostics.Process p = System.Threading.Interlocked.Exchange(ref process, null);
             try
             {
-                process.Kill();
+                p.Kill();
             }
             catch (Exception ex)
             {
@@ -189,14 +190,15 @@ namespace TView
         void process_Exited(object sender, EventArgs e)
         {
             // the process was already killed and reported
-            if (process == null)
+            System.Diagnostics.Process p = System.Threading.Interlocked.Exchange(ref process, null);
+            if (p == null)
                 return;
 
             stop_timer();
 
             // Any nonzero exit code counts as failure. The stderr text, if any, is shown,
             // otherwise a generic message.
-            if (process.ExitCode != 0)
+            if (p.ExitCode != 0)
             {
                 // process exited with failure
                 Debug.status("Firmware update failed.");
@@ -223,7 +225,7 @@ namespace TView
                 {
                     // mm\:ss shows minutes and seconds only; 75 seconds gives "01:15". Reading
                     // ExitTime or StartTime can throw, in which case the time is left out.
-                    timeString = "  Update took " + ((process.ExitTime - process.StartTime).ToString("mm\\:ss"));
+                    timeString = "  Update took " + ((p.ExitTime - p.StartTime).ToString("mm\\:ss"));
                 }
                 catch (Exception ex)
                 {
