@@ -101,7 +101,9 @@ namespace TView
 
         public void Remove( String name )
         {
-            BaseRemove( name );
+            Int32 port;
+            if ( Int32.TryParse( name, out port ) )
+                BaseRemove( port );
         }
 
         public void Clear()
