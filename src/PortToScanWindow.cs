@@ -585,6 +585,11 @@ namespace TView
         /// </summary>
         public static void OpenWindow ()
         {
+            lock (PortToScanWindow.syncRoot)
+            {
+                if ((PortToScanWindow.instance != null) && PortToScanWindow.instance.IsDisposed)
+                    PortToScanWindow.instance = null;
+            }
             PortToScanWindow.Instance.Visible = true;
             PortToScanWindow.Instance.Activate ();
             if (PortToScanWindow.Instance.WindowState == FormWindowState.Minimized)
