@@ -43,7 +43,7 @@ namespace TView
         {
             if (disposing && Container != null)
             {
-                Container.Dispose();
+                Container.Remove(this);
             }
 
             // The stream is re-registered for finalization before base disposal, undoing the
