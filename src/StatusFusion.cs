@@ -85,9 +85,9 @@ namespace TView
             {
                 if (alarm.IsEnded)
                 {
-                    // Both bounds must fail together for this to reject, so an ended live alarm is
-                    // never rejected on its end time alone.
-                    if (alarm.End < download_alarm.EarliestEnd && alarm.End > download_alarm.LatestEnd) return false;
+                    // The live end must fall inside the logged end window, or the pair is
+                    // rejected.
+                    if (alarm.End < download_alarm.EarliestEnd || alarm.End > download_alarm.LatestEnd) return false;
                 }
                 else
                 {
