@@ -10,6 +10,7 @@ namespace TView
         /// </summary>
         private Dictionary<string, Dictionary<string, string>> deviceSensorNames;
         private static TV2SensorNames instance;
+        private static readonly object syncRoot = new object();
 
         /// <summary>
         /// Private so that instances come only through Instance.
@@ -22,11 +23,11 @@ namespace TView
         /// <summary>
         /// Singleton pattern, TView2 version
         /// </summary>
-        public TV2SensorNames Instance
+        public static TV2SensorNames Instance
         {
             get
             {
-                object key = new object();
+                object key = syncRoot;
                 
                 lock(key)
                 {
@@ -49,7 +50,7 @@ namespace TView
         {
             Dictionary<string, string> sensorNames;
             
-            object key = new object();
+            object key = syncRoot;
             lock(key){
                 // units name exist
                 if (deviceSensorNames.TryGetValue(device, out sensorNames))
