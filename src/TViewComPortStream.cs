@@ -135,9 +135,8 @@ namespace TView
                     receive_thread = new System.Threading.Thread(this.receive);
                     receive_thread.Name = "COMPORT " + this.DevicePort.Address + " Receive Thread";
                     receive_thread.Start();
-                    // Open waits until the receive thread signals running, so callers never see an
-                    // open stream without a reader.
-                    while (!running)
+                    // Open waits until the receive thread signals running or has already ended.
+                    while (!running && receive_thread.IsAlive)
                         System.Threading.Thread.Sleep(125);
                 }
                 catch (Exception ex)
@@ -368,8 +367,7 @@ namespace TView
                             comPort.ReadTimeout = 250;
                             try
                             {
-                                // If ReadByte times out, byteReceived keeps the previous byte, and
-                                // that byte goes through the escape logic again.
+                                // If ReadByte times out or fails, nothing is processed for this pass.
                                 byteReceived = (byte)(comPort.ReadByte());
                             }
                             catch (ThreadAbortException exText)
@@ -380,6 +378,7 @@ namespace TView
                             catch (Exception ex)
                             {
                                 ex.ToString();
+                                continue;
                             }
 
                             Boolean consumed = false;
