@@ -160,6 +160,7 @@ namespace TView
                         foreach (TViewDownloadActionList list in ActionLists)
                             list.RemoveAction(this);
                         ActionLists = new List<TViewDownloadActionList>();
+                        DeviceDatabase.Instance.DeviceRemoved -= new DeviceDatabase.DeviceRemovedEventHandler(Instance_DeviceRemoved);
 
                         CurvesAreComplete();
 
@@ -533,7 +534,7 @@ namespace TView
                         {
                             // Delete erronous curves (blank ones after end time or infinity I think happen when the data stored on the device
                             // goes away between download SensorInfo and actually reading the data!
-                            RemoveCurvesFromChart(_current_port, false);
+                            RemoveCurvesFromChart(_current_port, true);
                         }
                         // A single requested port is downloaded once and the loop ends.
                         if (Port >= 0)
