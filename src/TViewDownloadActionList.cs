@@ -169,7 +169,7 @@ namespace TView
                     // in count resets it to 0.
                     nRemaining = ActionList.Count;
                     if (prevRemaining >= 0 && nRemaining == prevRemaining)
-                        nCycle++;
+                        nCycle = (nCycle + 1) % nRemaining;
                     else
                         nCycle = 0;
 
