@@ -109,7 +109,10 @@ namespace TView
             }
             // Buffered bytes are dropped even for a socket that stays open, so data left over from
             // one exchange never leaks into the next.
-            _receive_buffer.Clear();
+            lock (this)
+            {
+                _receive_buffer.Clear();
+            }
 		}
 
         /// <summary>
@@ -301,6 +304,26 @@ namespace TView
         }
 
         /// <summary>
+        /// Forget a socket the peer has shut down or broken, so the receive thread waits for a new one.
+        /// </summary>
+        private void DropSocket(Socket socket)
+        {
+            lock (_sync)
+            {
+                if (_socket == socket)
+                    _socket = null;
+            }
+            try
+            {
+                if (socket != null)
+                    socket.Close();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
         /// Does the actual work of waiting for the socket to connect and receiving data from the socket.  This is
         /// done in a dedicated thread because the socket receive() is a blocking operation, meaning that until the
         /// data actually arrives the routine is busy-waiting and thus we can't properly respond to other events.
@@ -346,8 +369,8 @@ namespace TView
                     if (socket != null && !_abort)
                     {
                         // Receive blocks until data arrives or the socket is closed. A return of 0
-                        // means the peer shut down, and the loop then goes round and calls Receive
-                        // again.
+                        // means the peer shut down, and the socket is then dropped so the loop
+                        // waits for a new one.
                         int bytes_received = socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);
                         if (bytes_received > 0)
                         {
@@ -356,9 +379,17 @@ namespace TView
                             // readable.
                             AddReceiveText(buffer, 0, bytes_received);
                             // Add each incoming character into the queue
-                            for (int i = 0; i < bytes_received; i++)
-                                _receive_buffer.Add(buffer[i]);
+                            lock (this)
+                            {
+                                for (int i = 0; i < bytes_received; i++)
+                                    _receive_buffer.Add(buffer[i]);
+                            }
                             RaiseDataReceivedComplete(this, buffer, 0, bytes_received);
+                        }
+                        else
+                        {
+                            DropSocket(socket);
+                            _always_open = false;
                         }
                     }
                 }
@@ -379,6 +410,7 @@ namespace TView
                         Debug.log("Error while reading data from socket: " + ex.Message + Environment.NewLine + ex.StackTrace);
                     // After any failure the socket no longer counts as permanently open, so a
                     // later Open or OpenSocket is allowed to replace it.
+                    DropSocket(socket);
                     _always_open = false;
                 }
                 // Any other exception is an error.
@@ -398,8 +430,8 @@ namespace TView
         /// </returns>
         public override int NumReceivable()
         {
-            // The queue is guarded by "this", not _sync. The receive thread adds to it without
-            // taking either lock.
+            // The queue is guarded by "this", not _sync. The receive thread also takes "this"
+            // when adding to it.
             lock (this)
             {
                 return _receive_buffer.Count;
