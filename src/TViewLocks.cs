@@ -3,10 +3,10 @@ namespace TView
 	// TView specific locks
 	class TViewLocks
 	{
-		private static volatile TViewLocks _instance;
+		private static volatile TViewLocks _instance = new TViewLocks();
 		private object _communicationLock;
 
-		public TViewLocks Instance
+		public static TViewLocks Instance
 		{
 			get
 			{
