@@ -254,9 +254,17 @@ namespace TView
                 {
                     length -= Points.Count;
                     Points.Clear();
-                    NewPoints.RemoveRange(0, length);
+                    NewPointsMutex.WaitOne();
+                    try
+                    {
+                        NewPoints.RemoveRange(0, length);
+                    }
+                    finally
+                    {
+                        NewPointsMutex.ReleaseMutex();
+                    }
                 }
-                Points.RemoveRange(0, length);
+                else Points.RemoveRange(0, length);
             }
         }
 
