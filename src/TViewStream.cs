@@ -282,6 +282,23 @@ namespace TView
         }
 
 
+        private void DropReceivedBytes(int count)
+        {
+            lock (_receive_buffer_lock) {
+                while ((count != 0) && (_receive_buffer.Count > 0)) {
+                    byte[] temp = _receive_buffer[0];
+                    _receive_buffer.RemoveAt(0);
+                    if ((count > 0) && (temp.Length > count)) {
+                        byte[] rest = new byte[temp.Length - count];
+                        Array.Copy(temp, count, rest, 0, rest.Length);
+                        _receive_buffer.Insert(0, rest);
+                        count = 0;
+                    }
+                    else if (count > 0) count -= temp.Length;
+                }
+            }
+        }
+
         delegate void MoveReceivedToAsciiCallback(int count);
         public void MoveReceivedToAscii(int count)
         {
@@ -292,10 +309,11 @@ namespace TView
             int k;
             string s;
 
-            // With no ASCII box, only the hex text is dropped.
+            // With no ASCII box, the hex text and the matching buffered bytes are dropped.
             if (_receive_ascii_textbox == null)
             {
                 RemoveReceiveText(count);
+                DropReceivedBytes(count);
                 return;
             }
             else if (ReceiveTextBox.InvokeRequired)
@@ -348,6 +366,7 @@ namespace TView
             if (_receive_binary_textbox == null)
             {
                 RemoveReceiveText(count);
+                DropReceivedBytes(count);
                 return;
             }
             else if (ReceiveTextBox.InvokeRequired)
