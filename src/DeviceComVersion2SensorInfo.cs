@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TView
 {
@@ -198,7 +199,7 @@ namespace TView
                             {
                                 if ((Tokens.GetToken(currentLine, 0)).CompareTo("Measured") == 0)
                                 {
-                                    point.Measured = System.Convert.ToDouble(Tokens.GetToken(currentLine, 1));
+                                    point.Measured = System.Convert.ToDouble(Tokens.GetToken(currentLine, 1), CultureInfo.InvariantCulture);
                                     error = "";
                                 }
                             }
@@ -210,7 +211,7 @@ namespace TView
                             {
                                 if ((Tokens.GetToken(currentLine, 0)).CompareTo("Actual") == 0)
                                 {
-                                    point.Actual = System.Convert.ToDouble(Tokens.GetToken(currentLine, 1));
+                                    point.Actual = System.Convert.ToDouble(Tokens.GetToken(currentLine, 1), CultureInfo.InvariantCulture);
                                     error = "";
                                 }
                             }
@@ -420,7 +421,7 @@ namespace TView
                                 ((sensorList[portIndex].Channels[channel].MaxCode & (1 << (sensorList[portIndex].Channels[channel].Bits - 1))) != 0))
                                 sensorList[portIndex].Channels[channel].MaxCode = -(1 << (sensorList[portIndex].Channels[channel].Bits)) + sensorList[portIndex].Channels[channel].MaxCode;
                             sensorList[portIndex].Channels[channel].MaxMeasurement =
-                                System.Convert.ToDouble(Tokens.GetToken(currentLine, 1));
+                                System.Convert.ToDouble(Tokens.GetToken(currentLine, 1), CultureInfo.InvariantCulture);
                             error = "";
                         }
                         AddError(error);
@@ -435,7 +436,7 @@ namespace TView
                                 ((sensorList[portIndex].Channels[channel].MinCode & (1 << (sensorList[portIndex].Channels[channel].Bits - 1))) != 0))
                                 sensorList[portIndex].Channels[channel].MinCode = -(1 << (sensorList[portIndex].Channels[channel].Bits)) + sensorList[portIndex].Channels[channel].MinCode;
                             sensorList[portIndex].Channels[channel].MinMeasurement =
-                                System.Convert.ToDouble(Tokens.GetToken(currentLine, 1));
+                                System.Convert.ToDouble(Tokens.GetToken(currentLine, 1), CultureInfo.InvariantCulture);
                             error = "";
                         }
                         AddError(error);

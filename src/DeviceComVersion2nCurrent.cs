@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.Management;
 using System.Net.Sockets;
 using System.IO.Ports;
@@ -167,7 +168,7 @@ namespace TView
                             {
                                 try
                                 {
-                                    p.Value = Convert.ToDouble(s);
+                                    p.Value = Convert.ToDouble(s, CultureInfo.InvariantCulture);
 
                                     if (fahrenheit)
                                     {

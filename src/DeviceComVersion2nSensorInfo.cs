@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TView
 {
@@ -213,7 +214,7 @@ namespace TView
                                 err = "Expected line " + row + " to contain \"Measured <float>\" for port " + port + " channel " + channel + " point " + point + "\n";
                                 if (Tokens.NumTokens(row) == 2)
                                 {
-                                    if (Tokens.GetToken(row, 0).CompareTo("Measured") == 0) { point_info.Measured = Convert.ToDouble(Tokens.GetToken(row, 1)); err = ""; }
+                                    if (Tokens.GetToken(row, 0).CompareTo("Measured") == 0) { point_info.Measured = Convert.ToDouble(Tokens.GetToken(row, 1), CultureInfo.InvariantCulture); err = ""; }
                                 }
                                 AddError(err);
 
@@ -223,7 +224,7 @@ namespace TView
                                 err = "Expected line " + row + " to contain \"Actual <float>\" for port " + port + " channel " + channel + " point " + point + "\n";
                                 if (Tokens.NumTokens(row) == 2)
                                 {
-                                    if (Tokens.GetToken(row, 0).CompareTo("Actual") == 0) { point_info.Actual = Convert.ToDouble(Tokens.GetToken(row, 1)); err = ""; }
+                                    if (Tokens.GetToken(row, 0).CompareTo("Actual") == 0) { point_info.Actual = Convert.ToDouble(Tokens.GetToken(row, 1), CultureInfo.InvariantCulture); err = ""; }
                                 }
                                 AddError(err);
 
@@ -414,7 +415,7 @@ namespace TView
                                 // This needs Bits from the line above.
                                 if (info[device_port].Channels[port_channel].Signed && (info[device_port].Channels[port_channel].MaxCode & (1 << (info[device_port].Channels[port_channel].Bits - 1))) != 0)
                                     info[device_port].Channels[port_channel].MaxCode = -(1 << info[device_port].Channels[port_channel].Bits) + info[device_port].Channels[port_channel].MaxCode;
-                                info[device_port].Channels[port_channel].MaxMeasurement = System.Convert.ToDouble(Tokens.GetToken(row, 1));
+                                info[device_port].Channels[port_channel].MaxMeasurement = System.Convert.ToDouble(Tokens.GetToken(row, 1), CultureInfo.InvariantCulture);
                                 err = "";
                             }
                             AddError(err);
@@ -428,7 +429,7 @@ namespace TView
                                 info[device_port].Channels[port_channel].MinCode = System.Convert.ToInt32(Tokens.GetToken(row, 0), 16);
                                 if (info[device_port].Channels[port_channel].Signed && (info[device_port].Channels[port_channel].MinCode & (1 << (info[device_port].Channels[port_channel].Bits - 1))) != 0)
                                     info[device_port].Channels[port_channel].MinCode = -(1 << info[device_port].Channels[port_channel].Bits) + info[device_port].Channels[port_channel].MinCode;
-                                info[device_port].Channels[port_channel].MinMeasurement = System.Convert.ToDouble(Tokens.GetToken(row, 1));
+                                info[device_port].Channels[port_channel].MinMeasurement = System.Convert.ToDouble(Tokens.GetToken(row, 1), CultureInfo.InvariantCulture);
                                 err = "";
                             }
                             AddError(err);
