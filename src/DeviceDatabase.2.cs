@@ -490,8 +490,10 @@ namespace TView
 
                     config = (DeviceDatabaseConfigurationSection)cfg.GetSection(DatabaseConfigurationName);
 
-                    // A ridiculous hack to get the section to open correctly:
-                    cfg.Save(ConfigurationSaveMode.Modified);
+                    // A ridiculous hack to get the section to open correctly. Skipped when the
+                    // section is missing, so no file stands in the way of an older version's copy.
+                    if (config != null)
+                        cfg.Save(ConfigurationSaveMode.Modified);
                     // Forces the next read of the section to come from the saved file.
                     ConfigurationManager.RefreshSection(DatabaseConfigurationName);
 

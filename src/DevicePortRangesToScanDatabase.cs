@@ -402,9 +402,10 @@ namespace TView
                         roamingConfig = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(configFile, System.Configuration.ConfigurationUserLevel.None);
                         Debug.log("Configuration file is: " + roamingConfig.FilePath);
                         deviceLinkDBConfig = (DevicePortRangesToScanDatabaseConfigurationSection)roamingConfig.GetSection(section_name);
-                        // Saving here creates the file on first run, so the section added below
-                        // has a file to go into.
-                        roamingConfig.Save(System.Configuration.ConfigurationSaveMode.Modified);
+                        // Saved only when the section was read, so a missing file stays absent
+                        // for the copy of an older version's file below.
+                        if (deviceLinkDBConfig != null)
+                            roamingConfig.Save(System.Configuration.ConfigurationSaveMode.Modified);
                         System.Configuration.ConfigurationManager.RefreshSection(section_name);
                         if (deviceLinkDBConfig == null)
                         {

@@ -538,8 +538,10 @@ namespace TView
 
                     userSettings = (DownloadDatabaseConfigurationSection)configFile.GetSection(userConfigSectionName);
 
-                    // This will overwrite the old file.
-                    configFile.Save(ConfigurationSaveMode.Modified);
+                    // This will overwrite the old file. Skipped when the section is missing, so
+                    // no file stands in the way of an older version's copy below.
+                    if (userSettings != null)
+                        configFile.Save(ConfigurationSaveMode.Modified);
 
                     // Force a reload of a changed section.
                     System.Configuration.ConfigurationManager.RefreshSection(userConfigSectionName);
