@@ -550,9 +550,10 @@ namespace TView
                                 next_id = config.DeviceDatabaseElement[i].ID + 1;
                     }
 
-                    instance = new DeviceDatabase();
-                    instance.Devices = config.DeviceDatabaseElement;
-                    instance.NextID = next_id;
+                    DeviceDatabase db = new DeviceDatabase();
+                    db.Devices = config.DeviceDatabaseElement;
+                    db.NextID = next_id;
+                    instance = db;
                     // Extremely extreme circumstances, but just check for, and delete, this
                     for (int i = 0; i < instance.Devices.Count; i++)
                         if (instance.Devices[i].Name.Length == 0)
