@@ -1,525 +1,339 @@
 using System;
 using System.IO;
-using System.Diagnostics;
-using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Windows.Forms;
-using System.Collections.Generic;
-using ZedGraph;
 
 namespace TView
 {
-  /// <summary>
-  /// Collects device replies as lines split into space-separated tokens; received is both the data
-  /// lock and a monitor pulsed on each new line.
-  /// </summary>
-  public class DeviceComVersion2Tokens
-  {
-    string next_received;
-    List<string[]> received;
-
-    public DeviceComVersion2Tokens()
-    {
-      next_received = "";
-      received = new List<string[]>();
-    }
-
-    public int NumLines()
-    {
-      int num_lines;
-
-      lock (received)
-      {
-	num_lines = received.Count();
-      }
-
-      return num_lines;
-    }
-
-    public int NumTokens(int line)
-    {
-      int num_tokens;
-
-      lock (received)
-      {
-	// A line not yet received reads as zero tokens, so the parser reports it as an error without
-	// throwing.
-	if (received.Count() > line)
-	  num_tokens = received[line].GetLength(0);
-	else
-	  num_tokens = 0;
-      }
-
-      return num_tokens;
-    }
-
-    public string GetToken(int line, int token)
-    {
-      string str;
-
-      lock (received)
-      {
-	// Unlike NumTokens, this does not check the index and throws when the line or token is absent.
-	str = received[line][token].Trim();
-      }
-
-      return str;
-    }
-
-    public string GetLine(int line)
-    {
-      string str;
-
-      lock (received)
-      {
-	str = "";
-
-	for (int i = 0; i < received[line].GetLength(0); i++)
-	{
-	  if (i > 0) str += " ";
-	  str += received[line][i].Trim();
-	}
-      }
-
-      return str;
-    }
-
-    public int Received(Byte[] data, int offset, int size)
-    {
-      int start = 0;
-      int last_newline = -1;
-      bool have_token = false;
-
-      for (int i = 0; i < size; i++)
-      {
-	if (Convert.ToChar(data[i+offset]) == '\n')
-	{
-	  string  token_str = next_received;
-	  next_received = "";
-	  // start carries over from the previous newline, so each line takes only the bytes after it;
-	  // next_received prepends the partial line left by the last call.
-	  for (; start <= i; ++start)
-	    token_str += Convert.ToChar(data[start+offset]);
-	  // Split on single spaces; doubled spaces give empty tokens, which change NumTokens and so
-	  // fail the count checks in the parser.
-	  string[] tokens = token_str.Trim().Split(' ');
-	  // Split always returns at least one element, so have_token is set for every newline, even a
-	  // blank line.
-	  if (tokens.GetLength(0) > 0)
-	    have_token = true;
-	  lock (received)
-	  {
-	    received.Add(tokens);
-	  }
-	  last_newline = i;
-	}
-      }
-
-      // Bytes after the last newline are held in next_received until a later call completes the
-      // line.
-      for (; start < size; ++start)
-	next_received += Convert.ToChar(data[start+offset]);
-
-      if (have_token)
-      {
-	lock (received)
-	{
-	  Monitor.PulseAll(received);
-	}
-      }
-
-      // Returns how many bytes of this chunk were consumed into complete lines; 0 when the chunk
-      // has no newline.
-      return (last_newline+1);
-    }
-  }
-
-  public abstract class DeviceComVersion2Data
-  {
-    protected bool aborted;
-    protected Object wait_object;
-    DeviceComVersion2 device;
-    TViewStream stream;
-
-    public DeviceComVersion2Data(DeviceComVersion2 device)
-    {
-      aborted = false;
-      wait_object = new Object();
-      this.device = device;
-      stream = null;
-    }
-
-    public virtual bool Abort
-    {
-      get { return aborted;  }
-      // Pulsing wakes any WaitForLine or WaitForTimeout, which then sees the flag and throws.
-      set
-      {
-        aborted = value;
-	lock (wait_object)
-	{
-	  Monitor.PulseAll(wait_object);
-	}
-      }
-    }
-
-    public DeviceComVersion2 Device { get { return device; } }
-
-    public TViewStream Stream
-    {
-      get { return stream; }
-      protected set { stream = value; }
-    }
-
-    public abstract DeviceDownloadInfo Download(TViewStream stream, Cache<System.Type, DeviceDownloadInfo> cache);
-  }
-
-  public abstract class DeviceComVersion2Info : DeviceComVersion2Data
-  {
-    DeviceComVersion2Tokens tokens;
-    TViewStreamDataReceivedEventHandler handler;
-    bool data_arrived;
-    List<string> errors;
-
-    public DeviceComVersion2Info(DeviceComVersion2 device) : base(device)
-    {
-      handler = new TViewStreamDataReceivedEventHandler(DataReceivedComplete);
-      errors = new List<string>();
-    }
-
-    protected void AddError(string e)
-    {
-      if (e != null && e.CompareTo("") != 0)
-      {
-	errors.Add(e);
-      }
-    }
-
-    protected void CheckErrors()
-    {
-      if (errors.Count != 0)
-      {
-	string error_string = "";
-	for (int i = 0; i < errors.Count; ++i)
-	  error_string += "\n" + errors[i];
-	Exception e = new DeviceComParseException(error_string);
-	throw e;
-      }
-    }
-
-    protected DeviceComVersion2Tokens Tokens
-    {
-      get { return tokens; }
-    }
-
     /// <summary>
-    /// Drops unread input and subscribes before sending, so only the reply to this command reaches
-    /// the tokenizer.
+    /// This class provides an interface for communicating with a TempLog,
+    /// TempLog Lite, TVU, or TVUW over a serial port using the Version 2
+    /// device protocol.
     /// </summary>
-    protected void Start(Byte[] data, int size)
+    public class DeviceComVersion2 : DeviceCom
     {
-      tokens = new DeviceComVersion2Tokens();
-      lock (Stream)
-      {
-	Stream.Consume(Stream.NumReceivable());
-	Stream.ClearTextBoxes();
-	Stream.DataReceived += handler;
-	Stream.Send(data, size);
-      }
+        /// <summary>
+        /// Guards current_download_data, which the download thread writes and AbortDownload reads
+        /// from another thread; the download methods take lock(this) but AbortDownload does not, so
+        /// this mutex is the only shared guard.
+        /// </summary>
+        private Mutex current_download_mutex;
+        private DeviceComVersion2Data current_download_data;
+
+        /// <summary>
+        /// Execute a device command to transfer information from the device to the program.
+        /// This function it executed repeatedly to obtain complete sample blocks.
+        /// </summary>
+        /// <param name="data">The download data to use to command the download, and keep track
+        /// of the progress.</param>
+        /// <returns>Structure containg the information downloaded.  The type depends on the download
+        /// device command.</returns>
+        private DeviceDownloadInfo ExecuteDownload(DeviceComVersion2Data data)
+        {
+            DeviceDownloadInfo info = null;
+            try
+            {
+                // Publish the active command so AbortDownload can set its Abort flag while
+                // Download runs.
+                this.current_download_mutex.WaitOne();
+                this.current_download_data = data;
+                this.current_download_mutex.ReleaseMutex();
+
+                try
+                {
+                    TViewStream port = Stream;
+
+                    // The address is used only in log text; if looking it up fails, the log shows
+                    // an empty port name.
+                    string port_name = "";
+                    try { port_name = port.DevicePort.Address; }
+                    catch { }
+
+                    try
+                    {
+                        // A failed open still calls Close so the stream is not left half-open,
+                        // then the original exception is rethrown.
+                        port.Open();
+                    }
+                    catch (Exception e1)
+                    {
+                        Debug.log("Stream open exception occurred " + port_name + ": " + e1.Message + Environment.NewLine + e1.StackTrace);
+                        try { port.Close(); }
+                        catch (Exception) { }
+                        throw;
+                    }
+
+                    try
+                    {
+                        // The cache is shared by every command on this instance and is keyed by
+                        // result type.
+                        info = this.current_download_data.Download(port, this._cache);
+
+                        // A null result raises no DownloadComplete event.
+                        if (null != info)
+                            this.InvokeDownloadComplete(info, null);
+                    }
+                    catch (Exception e2)
+                    {
+                        string err = e2.Message + Environment.NewLine + e2.StackTrace;
+                        Debug.log(port_name + ": " + err);
+                        throw;
+                    }
+                    finally
+                    {
+                        // The port is closed after every command, successful or not, so each
+                        // command opens its own connection.
+                        try { port.Close(); }
+                        catch (Exception) { }
+                    }
+                }
+                catch (ThreadAbortException)
+                {
+                    // Thread aborts pass through at once, without the 250 ms delay below.
+                    throw;
+                }
+                catch (Exception)
+                {
+                    // Every other failure is delayed by 250 ms before it is rethrown to the
+                    // caller.
+                    Thread.Sleep(250);
+                    throw;
+                }
+                finally
+                {
+                    // Always cleared, so an AbortDownload after this point finds nothing and
+                    // cannot flag a finished command.
+                    this.current_download_mutex.WaitOne();
+                    this.current_download_data = null;
+                    this.current_download_mutex.ReleaseMutex();
+                }
+            }
+            catch (ThreadAbortException)
+            {
+                throw;
+            }
+            catch (Exception e)
+            {
+                string err = e.Message + Environment.NewLine + e.StackTrace;
+                Console.Write(err);
+                Debug.log(err);
+                // info is non-null here only when Download returned and a later step threw, such
+                // as a DownloadComplete handler; DownloadComplete is then raised a second time,
+                // carrying the exception.
+                if (null != info)
+                    this.InvokeDownloadComplete(info, e);
+
+                throw;
+            }
+            return info;
+        }
+
+        #region Constructor
+        /// <summary>
+        /// Construct a DeviceCom from a TViewStream.
+        /// </summary>
+        /// <param name="stream">The serial port to use for communications.</param>
+        public DeviceComVersion2(TViewStream stream)
+            : base(stream)
+        {
+            // Created without initial ownership; any thread may acquire it first.
+            this.current_download_mutex = new Mutex(false);
+            this.current_download_data = null;
+
+            // Cached results expire after the InfoCacheTimeout setting.
+            this._cache = new Cache<Type, DeviceDownloadInfo>(TView.Properties.Settings.Default.InfoCacheTimeout);
+        }
+        #endregion
+
+        #region DeviceCom member declarations
+        #region Download of general device information
+        /// <summary>
+        /// Download device information from the device.  This information have things
+        /// such as device registration, communication mode, orientation, and what
+        /// sample types are in the device (New Internal Sensors in TVUW).
+        /// </summary>
+        /// <returns>The device information as structure.</returns>
+        #region Overrides of DeviceCom
+        public override DeviceInfo DownloadDeviceInfo(int retries = -1)
+        {
+            // lock(this) lets only one command use the stream at a time on this instance.
+            lock (this)
+            {
+                return (DeviceInfo)this.ExecuteDownload(
+                        new DeviceComVersion2DeviceInfo(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        #region Download of sensor information
+        /// <summary>
+        /// Download all the sensor channel information.
+        /// </summary>
+        /// <returns>Sensor information structure</returns>
+        #region Overrides of DeviceCom
+        public override DeviceSensorInfoList DownloadSensorInfo()
+        {
+            lock (this)
+            {
+                return (DeviceSensorInfoList)this.ExecuteDownload(
+                        new DeviceComVersion2SensorInfo(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        #region Download of alarm information
+        /// <summary>
+        /// Download alarm configuration and last alarm status from the device.
+        /// </summary>
+        /// <returns>Alarm information structure.</returns>
+        #region Overrides of DeviceCom
+        public override DeviceAlarmInfo DownloadAlarmInfo()
+        {
+            lock (this)
+            {
+                return (DeviceAlarmInfo)this.ExecuteDownload(
+                        new DeviceComVersion2AlarmInfo(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        #region Download of current device information
+        /// <summary>
+        /// Download current sensor values.
+        /// </summary>
+        /// <returns>Current information structure.</returns>
+        #region Overrides of DeviceCom
+        public override DeviceCurrent DownloadCurrent()
+        {
+            lock (this)
+            {
+                return (DeviceCurrent)this.ExecuteDownload(
+                        new DeviceComVersion2Current(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        #region Download of debug information
+        /// <summary>
+        /// Download Version 2 device error counts.
+        /// </summary>
+        /// <returns>Debug information</returns>
+        #region Overrides of DeviceCom
+        public override DeviceDebugInfo DownloadDebugInfo()
+        {
+            lock (this)
+            {
+                return (DeviceDebugInfo)this.ExecuteDownload(
+                        new DeviceComVersion2DebugInfo(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        #region Download of device logged sensor data
+        /// <summary>
+        /// Download the sensor data from the device
+        /// </summary>
+        /// <param name="block_callback">Callback made during the sample download to allow the GUI to update the activity indicator</param>
+        /// <param name="port">The port being retrieved</param>
+        /// <param name="Start">The starting time of the requested sample set</param>
+        /// <param name="num_samples">The number of requested samples</param>
+        /// <param name="device_info">(Optional) The device information to be used instead of downloading from the device
+        /// a completely new copy</param>
+        /// <param name="sensor_info">(Optional) The sensor information to be used instead of downloading from the device
+        /// a completely new copy</param>
+        public override DeviceSensorData DownloadData(DeviceDownloadCallbackDelegate block_callback, int port, DateTime Start, int num_samples, DeviceInfo device_info, DeviceSensorInfoList sensor_info)
+        {
+            lock (this)
+            {
+                // A request for zero samples returns empty data without opening the port.
+                if (0 == num_samples)
+                    return new DeviceSensorData(port, Start, num_samples);
+
+                DeviceComVersion2SensorData sd = new DeviceComVersion2SensorData(
+                        this, block_callback, port, Start, num_samples);
+
+                // Null values here leave the command to query the device for this information
+                // itself.
+                sd.DeviceInfo = device_info;
+                sd.SensorInfo = sensor_info;
+
+                // Each block the command reports is forwarded as this instance's
+                // DownloadBlockComplete event.
+                sd.BlockComplete += new DeviceComVersion2SensorData.BlockCompleteEventHandler(sd_BlockComplete);
+
+                return (DeviceSensorData)this.ExecuteDownload(sd);
+            }
+        }
+
+        /// <summary>
+        /// Download the sensor data from the device
+        /// </summary>
+        /// <param name="block_callback">Callback made during the sample download to allow the GUI to update the activity indicator</param>
+        /// <param name="port">The port being retrieved</param>
+        /// <param name="Start">The starting time of the requested sample set</param>
+        /// <param name="num_samples">The number of requested samples</param>
+        public override DeviceSensorData DownloadData(DeviceDownloadCallbackDelegate block_callback, int port, DateTime Start, int num_samples)
+        {
+            // Passing null for both infos makes the command read them from the device.
+            return this.DownloadData(block_callback, port, Start, num_samples, null, null);
+        }
+        #endregion
+        #region Handle a block, finishing
+        void sd_BlockComplete(DeviceComVersion2SensorData sender,
+                DeviceSensorData block_data, Exception e)
+        {
+            this.InvokeDownloadBlockComplete(block_data, e);
+        }
+        #endregion
+
+        #region Abort a download
+        /// <summary>
+        /// Abort the current sample download across all ports (if any).  Downloads of samples can
+        /// take some time, so they may be aborted from another thread.
+        /// </summary>
+        public override void AbortDownload()
+        {
+            try
+            {
+                this.current_download_mutex.WaitOne();
+
+                if (null != this.current_download_data)
+                {
+                    // Only sets a flag; the running command must check it and stop on its own, so
+                    // the abort is not immediate.
+                    this.current_download_data.Abort = true;
+                }
+
+                this.current_download_mutex.ReleaseMutex();
+            }
+            catch (Exception e)
+            {
+                Debug.log("Caught exception while aborting download in DeviceComVersion2:" + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace);
+            }
+        }
+        #endregion
+
+        #region Download of data logger internal firmware updates
+        /// <summary>
+        /// Issue the command which causes the device to reboot into
+        /// into its bootloader section.
+        /// </summary>
+        #region Overrides of DeviceCom
+        public override void RebootToBootloader()
+        {
+            lock (this)
+            {
+                this.ExecuteDownload(new DeviceComVersion2RebootToBootloader(this));
+            }
+        }
+        #endregion
+        #endregion
+
+        private Cache<Type, DeviceDownloadInfo> _cache;
+        #endregion
     }
-
-    // Waits for arrival of a line of data, if it hasn't alreadty arrived.
-    // wait_object itself is monitored: when wait_object is pulsed, it will wake up.
-    // Throws on abort or timeout.
-    protected void WaitForLine(int line, int milliseconds)
-    {
-      if (Abort) throw new Exception("Abort signal while waiting for line of data from device.");
-      int before_num_lines = tokens.NumLines();
-      long cumulative_time = 0;
-      while (line >= before_num_lines)
-      {
-	long start = DateTime.Now.Ticks;
-	lock (wait_object)
-	{
-	  if (line >= tokens.NumLines())
-	    Monitor.Wait(wait_object, milliseconds);
-	}
-	long end = DateTime.Now.Ticks;
-	cumulative_time += (end - start)/TimeSpan.TicksPerMillisecond;
-	int after_num_lines = tokens.NumLines();
-	// The timeout counts from the last new line, not from the start: with 3000 ms, five lines
-	// arriving 2 s apart never time out.
-	if (before_num_lines < after_num_lines)
-	  cumulative_time = 0;
-	before_num_lines = after_num_lines;
-	if (Abort) throw new Exception("Abort signal while waiting for line of data from device.");
-	if (cumulative_time > milliseconds && after_num_lines <= line) throw new DeviceComTimeoutException("Timeout while waiting for download from device");
-      }
-    }
-
-    // Waits for milliseconds with no data arriving.
-    // wait_object itself is monitored: when wait_object is pulsed, it will wake up.
-    // Throws on abort.
-    protected void WaitForTimeout(int milliseconds)
-    {
-      if (Abort) throw new Exception("Abort signal while waiting for line of data from device.");
-      long cumulative_time = 0;
-      do
-      {
-	lock (wait_object)
-	{
-	  // Cleared before each wait so only data arriving during this wait restarts the quiet period.
-	  data_arrived = false;
-	}
-	long start = DateTime.Now.Ticks;
-	lock (wait_object)
-	{
-	  Monitor.Wait(wait_object, milliseconds);
-	}
-	long end = DateTime.Now.Ticks;
-	cumulative_time += (end - start)/TimeSpan.TicksPerMillisecond;
-	if (data_arrived)
-	  cumulative_time = 0;
-	if (Abort) throw new Exception("Abort signal while waiting for line of data from device.");
-      } while (cumulative_time < milliseconds);
-    }
-
-    public void End()
-    {
-      lock (Stream)
-      {
-	Stream.DataReceived -= handler;
-      }
-    }
-
-    /// <summary>
-    /// Runs on the stream's receive path; tokens must be set by Start before the handler is
-    /// attached.
-    /// </summary>
-    protected void DataReceivedComplete(object sender, byte[] data, int offset, int size)
-    {
-      lock (Stream)
-      {
-	Stream.MoveReceivedToAscii(size);
-      }
-      if (size > 0)
-      {
-	lock (wait_object)
-	{
-	  data_arrived = true;
-	}
-      }
-      // Parse before pulsing, so a woken waiter sees the new line count.
-      tokens.Received(data, offset, size);
-      lock (wait_object)
-      {
-	Monitor.PulseAll(wait_object);
-      }
-    }
-  }
-
-  public class DeviceComVersion2RebootToBootloader : DeviceComVersion2Info
-  {
-    public DeviceComVersion2RebootToBootloader(DeviceComVersion2 device) : base(device)
-    {
-        
-    }
-
-    public override DeviceDownloadInfo Download(TViewStream stream, Cache<System.Type, DeviceDownloadInfo> cache)
-    {
-      DeviceInfo device_info = null;
-      Stream = stream;
-      try
-      {
-	DeviceComVersion2DeviceInfo dev = new DeviceComVersion2DeviceInfo(Device);
-	device_info = (DeviceInfo)dev.Download(stream, cache);
-
-	// Only TV2a-compatible devices accept the R command.
-	if (!DeviceTypeCompatible.Test(device_info.DeviceType, DeviceType.TV2a)) throw new Exception("This device does not the reboot command");
-
-	int read_timeout = 3000;
-
-	// Command is 'R' followed by the serial as exactly 10 ASCII digits, 11 bytes in all; e.g.
-	// serial 1234 becomes "0000001234".
-	byte[] data = new byte[11];
-	data[0] = Convert.ToByte('R');
-	string serial;
-	// Round-trips through UInt32 to reject non-numeric serials and drop leading zeros or
-	// whitespace before padding.
-	try { serial = Convert.ToUInt32(device_info.SerialNumber).ToString().PadLeft(10, '0'); }
-	catch (Exception e) { throw new Exception("Error parsing device serial number " + device_info.SerialNumber.ToString() + Environment.NewLine + e.Message); }
-	UTF8Encoding encoding = new UTF8Encoding();
-	byte[] encoded_serial = encoding.GetBytes(serial);
-	if (encoded_serial.Length > 10) throw new Exception("Device serial number " + device_info.SerialNumber.ToString() + " doesn't fit into 10 digits.");
-	if (encoded_serial.Length < 10) throw new Exception("Padding of device serial number " + device_info.SerialNumber.ToString() + " failed to produce 10 digits");
-	for (int i = 0; i < encoded_serial.Length; ++i)
-	  data[i+1] = encoded_serial[i];
-
-	Start(data, 11);
-	// No reply is parsed; the device is given 3 s of silence to restart.
-	WaitForTimeout(read_timeout);
-	CheckErrors();
-      }
-      catch (Exception e)
-      {
-	// Parse errors are swallowed here and the method returns null either way.
-	if (e.GetType() != typeof(DeviceComParseException))
-	{
-	  Debug.log("Unexpected exception caught: " + e.Message + Environment.NewLine + e.StackTrace);
-	  throw;
-	}
-      }
-      finally
-      {
-	try { End(); }
-	catch (Exception e) { Debug.log("Unexpected exception caught: " + e.Message + Environment.NewLine + e.StackTrace); }
-      }
-
-      return null;
-    }
-  }
-
-  public class DeviceComVersion2DeviceInfo : DeviceComVersion2Info
-  {
-    public DeviceComVersion2DeviceInfo(DeviceComVersion2 device) : base(device)
-    {
-
-    }
-
-    public override DeviceDownloadInfo Download(TViewStream stream, Cache<System.Type, DeviceDownloadInfo> cache)
-    {
-      DeviceType device_type = DeviceType.Unknown;
-      DeviceInfo device_info = null;
-      Stream = stream;
-      try
-      {
-	DeviceDownloadInfo cached;
-	// Identity is fetched once per cache; later calls return the cached object without talking to
-	// the device.
-	if (cache.TryGetValue(typeof(DeviceInfo), out cached))
-	{
-	  return (DeviceInfo)cached;
-	}
-
-	int read_timeout = 3000;
-
-	device_info = new DeviceInfo();
-
-	byte[] data = new byte[1];
-	data[0] = Convert.ToByte('I');
-	Start(data, 1);
-
-	// Waits for line index 4, the fifth line, which covers all five reply lines read below.
-	WaitForLine(4, read_timeout);
-	int i = 0;
-	// Each check preloads its error text and clears it only on a match, so every malformed line is
-	// reported before CheckErrors throws once.
-	string error_string = "Expected line " + i + " to contain \"ThermaViewer <firmware version>\"\n";
-	if (Tokens.NumTokens(i) == 2)
-	{
-	  if (Tokens.GetToken(i,0).CompareTo("ThermaViewer") == 0)
-	  {
-	    device_type = DeviceType.TV1;
-	    device_info.FirmwareVersion = Tokens.GetToken(i,1);
-	    error_string = "";
-	  }
-	  else if (Tokens.GetToken(i,0).CompareTo("ThermaViewer2") == 0)
-	  {
-	    device_type = DeviceType.TV2a;
-	    device_info.FirmwareVersion = Tokens.GetToken(i,1);
-	    error_string = "";
-	  }
-	}
-	AddError(error_string);
-	i++;
-	error_string = "Expected line " + i + " to contain \"Serial <serial number>\"\n";
-	if (Tokens.NumTokens(i) == 2)
-	{
-	  if (Tokens.GetToken(i,0).CompareTo("Serial") == 0)
-	  {
-	    device_info.SerialNumber = Tokens.GetToken(i,1);
-	    error_string = "";
-	  }
-	}
-	AddError(error_string);
-	i++;
-	error_string = "Expected line " + i + " to contain \"<number> ports\"\n";
-	if (Tokens.NumTokens(i) == 2)
-	{
-	  if (Tokens.GetToken(i,1).CompareTo("ports") == 0)
-	  {
-	    try
-	    {
-	      device_info.NumPorts = Convert.ToInt32(Tokens.GetToken(i,0));
-	      error_string = "";
-	    }
-	    catch (Exception)
-	    {
-	    }
-	  }
-	}
-	AddError(error_string);
-	i++;
-	error_string = "Expected line " + i + " to contain \"<number> channels\"\n";
-	if (Tokens.NumTokens(i) == 2)
-	{
-	  if (Tokens.GetToken(i,1).CompareTo("channels") == 0)
-	  {
-	    try
-	    {
-	      device_info.NumChannels = Convert.ToInt32(Tokens.GetToken(i,0));
-	      error_string = "";
-	    }
-	    catch (Exception)
-	    {
-	    }
-	  }
-	}
-	AddError(error_string);
-	i++;
-	error_string = "Expected line " + i + " to contain \"<number> bytes memory\"\n";
-	if (Tokens.NumTokens(i) == 3)
-	{
-	  if (Tokens.GetToken(i,1).CompareTo("bytes") == 0 && Tokens.GetToken(i,2).CompareTo("memory") == 0)
-	  {
-	    try
-	    {
-	      device_info.MemorySize = Convert.ToInt32(Tokens.GetToken(i,0));
-	      error_string = "";
-	    }
-	    catch (Exception)
-	    {
-	    }
-	  }
-	}
-	AddError(error_string);
-	i++;
-
-	CheckErrors();
-
-	device_info.DeviceType = device_type;
-	// Only a fully parsed reply is cached; on a parse error device_info is still returned but is
-	// not stored.
-	cache.Add(typeof(DeviceInfo), device_info);
-      }
-      catch (Exception e)
-      {
-	// A parse error is not rethrown, so the caller gets a partly filled DeviceInfo with DeviceType
-	// left unset.
-	if (e.GetType() != typeof(DeviceComParseException))
-	{
-	  Debug.log("Unexpected exception caught while downloading from " + Stream.DevicePort.Address + ": " + e.Message + Environment.NewLine + e.StackTrace);
-	  throw;
-	}
-      }
-      finally
-      {
-	try { End(); }
-	catch (Exception e) { Debug.log("Unexpected exception caught: " + e.Message + Environment.NewLine + e.StackTrace); }
-      }
-
-      return device_info;
-    }
-  }
 }
