@@ -97,14 +97,14 @@ namespace TView
 
                             // unhighlight the serial ports to be scanned
                             // and list the network addresses to be scanned
-                            foreach (DevicePortRange bleep in DevicePortRangesToScanDatabase.Instance)
+                            foreach (DevicePortRange range in DevicePortRangesToScanDatabase.Instance)
                             {
                                 // Ranges are inclusive at both ends. A listed port stays
                                 // highlighted only if no stored serial range covers it.
-                                if (bleep.Connection == DevicePort.ConnectionType.Serial)
+                                if (range.Connection == DevicePort.ConnectionType.Serial)
                                 {
-                                    low = DeviceSerialPort.AddressToNumber (bleep.StartAddress);
-                                    high = DeviceSerialPort.AddressToNumber (bleep.EndAddress);
+                                    low = DeviceSerialPort.AddressToNumber (range.StartAddress);
+                                    high = DeviceSerialPort.AddressToNumber (range.EndAddress);
                                     for (i = 0; i < instance.serialPortListBox.Items.Count; i++)
                                     {
                                         // Each listed name must be "COM" followed by a number, or
@@ -114,11 +114,11 @@ namespace TView
                                             instance.serialPortListBox.SetSelected (i, false);
                                     }
                                 }
-                                else if (bleep.Connection == DevicePort.ConnectionType.IP)
+                                else if (range.Connection == DevicePort.ConnectionType.IP)
                                 {
                                     // Only the start address of each IP range is shown, one per
                                     // line. OK reads these back as separate entries.
-                                    instance.ipv4TextBox.AppendText (bleep.StartAddress + Environment.NewLine);
+                                    instance.ipv4TextBox.AppendText (range.StartAddress + Environment.NewLine);
                                 }
                             }
                         }
