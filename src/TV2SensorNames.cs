@@ -27,9 +27,7 @@ namespace TView
         {
             get
             {
-                object key = syncRoot;
-                
-                lock(key)
+                lock(syncRoot)
                 {
                     if (null == instance)
                     {
@@ -50,8 +48,7 @@ namespace TView
         {
             Dictionary<string, string> sensorNames;
             
-            object key = syncRoot;
-            lock(key){
+            lock(syncRoot){
                 // units name exist
                 if (deviceSensorNames.TryGetValue(device, out sensorNames))
                 {
