@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Configuration;
 
@@ -10,10 +11,12 @@ namespace TView
 	/// <summary>
 	/// device port range base class to read configurations from device ranges file
 	/// </summary>
+	[Serializable]
 	public class DevicePortRange :
 		ConfigurationElement,
 		ICloneable,
-		IEnumerable
+		IEnumerable,
+		ISerializable
 	{
 		#region interface
 		/// <summary>
@@ -61,8 +64,8 @@ namespace TView
 		/// <returns></returns>
 		public object Clone()
 		{
-			// Deep copy through binary serialization, so derived types and their state must be
-			// serializable or this throws.
+			// Deep copy through binary serialization. The configuration base is not serializable,
+			// so each range type is marked serializable and writes its fields in GetObjectData.
 			MemoryStream ms	= new MemoryStream();
 			BinaryFormatter bf	= new BinaryFormatter();
 			bf.Serialize( ms, this );
@@ -100,6 +103,20 @@ namespace TView
 					StartAddress == r.StartAddress &&
 					EndAddress == r.EndAddress;
 		}
+
+		/// <summary>
+		/// the fields that Clone serializes; the serialization constructors read them back
+		/// </summary>
+		public void GetObjectData( SerializationInfo info, StreamingContext context )
+		{
+			info.AddValue( "Connection", Connection );
+			info.AddValue( "StartAddress", StartAddress );
+			info.AddValue( "EndAddress", EndAddress );
+		}
+
+		protected DevicePortRange( SerializationInfo info, StreamingContext context )
+			: this( (DevicePort.ConnectionType)info.GetValue( "Connection", typeof( DevicePort.ConnectionType ) ),
+				info.GetString( "StartAddress" ), info.GetString( "EndAddress" ) ) {}
 
 		/// <summary>
 		/// return a deep copy of this object
@@ -163,9 +180,13 @@ namespace TView
 	/// <summary>
 	/// device IP port address range class
 	/// </summary>
+	[Serializable]
 	public class DeviceIPPortRange :
 		DevicePortRange
 	{
+		protected DeviceIPPortRange( SerializationInfo info, StreamingContext context )
+			: base( info, context ) {}
+
 		/// <summary>
 		/// constructor
 		/// </summary>

@@ -1,14 +1,19 @@
 using System;
 using System.Collections;
+using System.Runtime.Serialization;
 
 namespace TView
 {
 	/// <summary>
 	/// device serial port range class, COMn to COMm
 	/// </summary>
+	[Serializable]
 	public class DeviceSerialPortRange :
 		DevicePortRange
 	{
+		protected DeviceSerialPortRange( SerializationInfo info, StreamingContext context )
+			: base( info, context ) {}
+
 		/// <summary>
 		/// every serial port from FirstSerialPort to LastSerialPort
 		/// </summary>

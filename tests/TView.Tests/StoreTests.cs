@@ -44,6 +44,9 @@ namespace TView.Tests
             Assert.True(serial.ContainsAddress(new DeviceSerialPort("COM3")));
             Assert.False(serial.ContainsAddress(new DeviceSerialPort("COM5")));
             Assert.IsType<DeviceIPPortRange>(ranges[1]);
+            // A copy is of the same range type and holds the same range.
+            Assert.True(serial.Equals(serial.DeepCopy()));
+            Assert.True(ranges[1].Equals(ranges[1].DeepCopy()));
             Assert.True(DevicePortRangesToScanDatabase.Instance.ContainsAddress(new DeviceIPv4Port("127.0.0.1")));
 
             // Emptied, the list stays empty after a restart.
