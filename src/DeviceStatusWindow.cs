@@ -693,9 +693,11 @@ namespace TView
                 if ( si == null )
                     return;
 
-                // The item is looked for in events only if its type is shown now. A hidden item
+                // The item is looked for in events if its type is shown now, or if it is still
+                // listed: marking a row reviewed or not reviewed keeps it on the panel until the
+                // next redraw, even where the filter no longer covers its new type. A hidden item
                 // has no label on the panel.
-                if ( TypeIsActive( si.Type ) == true )
+                if ( TypeIsActive( si.Type ) == true || events.Contains( si ) )
                 {
                     for ( int i = 0; i < events.Count; i++ )
                         if ( ReferenceEquals( events[i].Event, e ) )
@@ -818,13 +820,9 @@ namespace TView
             UpdateEvent( status_fusion, communication_lost );
         }
 
-        /// <summary>
-        /// Unlike the other Add methods, this passes the reviewed type BATTERY_LOW, so the new row
-        /// starts as reviewed.
-        /// </summary>
         public void AddBatteryLow( StatusFusion status_fusion, StatusFusion.CommonEvent battery_low )
         {
-            AddEvent( status_fusion, battery_low, StatusItem.EventType.BATTERY_LOW );
+            AddEvent( status_fusion, battery_low, StatusItem.EventType.NEW_BATTERY_LOW );
         }
 
         public void RemoveBatteryLow( StatusFusion status_fusion, StatusFusion.CommonEvent battery_low )

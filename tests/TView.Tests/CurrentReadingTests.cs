@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace TView.Tests
@@ -61,6 +63,34 @@ namespace TView.Tests
                 DeviceStatusWindow.Instance.StatusItemAdded -= added;
                 DownloadDatabase.Instance.Remove(id);
             }
+        }
+
+        [Fact]
+        public void LowBatteryIsNewAndARowMarkedReviewedUnderANewOnlyFilterCanBeDeleted()
+        {
+            // A list of its own, fed on the UI thread as a device's StatusFusion feeds the shared one.
+            BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+            DeviceStatusWindow window = DeviceStandIn.OnUiThread(() => (DeviceStatusWindow)Activator.CreateInstance(typeof(DeviceStatusWindow), true));
+            StatusFusion.CommonEvent battery = (StatusFusion.CommonEvent)Activator.CreateInstance(typeof(StatusFusion).GetNestedType("BatteryLow", BindingFlags.NonPublic));
+            battery.StartKnown = true;
+            Func<object> row = () => ((System.Collections.IList)typeof(DeviceStatusWindow).GetField("events", hidden).GetValue(window))[0];
+            Action<string> choose = name => DeviceStandIn.OnUiThread(() =>
+            {
+                // A left click selects the row, then the context menu's entry is chosen.
+                object label = row().GetType().GetField("Label").GetValue(row());
+                typeof(DeviceStatusWindow).GetMethod("label_MouseClick", hidden).Invoke(window, new object[] { label, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                return typeof(DeviceStatusWindow).GetMethod(name, hidden).Invoke(window, new object[] { null, EventArgs.Empty });
+            });
+
+            DeviceStandIn.OnUiThread(() => { window.AddBatteryLow(new StatusFusion(0, null, null), battery); window.SetFilter(DeviceStatusWindow.Filter.NEW_LOW_BATTERIES); return 0; });
+            Assert.Equal(DeviceStatusWindow.StatusAllEnum.LOW_BATTERY, window.StatusAll);
+            Assert.Same(battery, row().GetType().GetField("Event").GetValue(row()));
+
+            choose("reviewed_Click");
+            Assert.Equal(DeviceStatusWindow.StatusAllEnum.OK, window.StatusAll);
+            // The reviewed row stays listed under "New Low Batteries" until the next redraw.
+            Assert.True(System.Threading.Tasks.Task.Run(() => choose("delete_Click")).Wait(10000));
+            Assert.Empty((System.Collections.IList)typeof(DeviceStatusWindow).GetField("events", hidden).GetValue(window));
         }
 
         [Fact]
