@@ -35,6 +35,8 @@ namespace TView
         private bool _closing;
 
         private static Thread _form_thread = null;
+        // Set once the form is shown; until then other threads that find it wait.
+        private static ManualResetEvent _form_shown = new ManualResetEvent(false);
 
         private DeviceDetailStatusWindow detail;
 
@@ -54,7 +56,7 @@ namespace TView
             lock (syncRoot)
             {
                 CreateDeviceStatusForm();
-                instance.Shown += delegate { lock (syncRoot) Monitor.Pulse(syncRoot); };
+                instance.Shown += delegate { lock (syncRoot) { _form_shown.Set(); Monitor.Pulse(syncRoot); } };
             }
 
             // Instance now finds instance set and returns it without creating another form. Run
@@ -79,8 +81,10 @@ namespace TView
                     Program.MainThread.Invoke(new MethodInvoker(CreateDeviceStatusForm));
                 else
                 {
+                    _form_thread = Thread.CurrentThread;
                     instance = new DeviceStatusWindow();
                     instance.Show();
+                    _form_shown.Set();
                 }
             }
             if (instance == null)
@@ -104,11 +108,16 @@ namespace TView
                     }
                 }
             }
+            // instance is set before the form is shown, so that the thread making it finds it.
+            // Any other thread waits until it is shown: before that it has no window, and a call
+            // from there would touch its controls while the form's own thread makes them.
+            if (instance != null && Thread.CurrentThread != _form_thread)
+                _form_shown.WaitOne();
         }
 
         /// <summary>
         /// Any thread may read Instance. The first read starts the UI thread and blocks until the
-        /// form is built.
+        /// form is shown, as does a read from another thread while it is being made.
         /// </summary>
         public static DeviceStatusWindow Instance
         {
@@ -1413,6 +1422,7 @@ namespace TView
                 {
                     instance = null;
                     _form_thread = null;
+                    _form_shown.Reset();
                 }
             }
             catch ( Exception e )
