@@ -73,24 +73,24 @@ namespace TView.Tests
             DeviceStatusWindow window = DeviceStandIn.OnUiThread(() => (DeviceStatusWindow)Activator.CreateInstance(typeof(DeviceStatusWindow), true));
             StatusFusion.CommonEvent battery = (StatusFusion.CommonEvent)Activator.CreateInstance(typeof(StatusFusion).GetNestedType("BatteryLow", BindingFlags.NonPublic));
             battery.StartKnown = true;
-            Func<object> row = () => ((System.Collections.IList)typeof(DeviceStatusWindow).GetField("events", hidden).GetValue(window))[0];
+            Func<System.Collections.IList> rows = () => (System.Collections.IList)typeof(DeviceStatusWindow).GetField("events", hidden).GetValue(window);
+            Func<string, object> row = field => rows()[0].GetType().GetField(field).GetValue(rows()[0]);
             Action<string> choose = name => DeviceStandIn.OnUiThread(() =>
             {
                 // A left click selects the row, then the context menu's entry is chosen.
-                object label = row().GetType().GetField("Label").GetValue(row());
-                typeof(DeviceStatusWindow).GetMethod("label_MouseClick", hidden).Invoke(window, new object[] { label, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                typeof(DeviceStatusWindow).GetMethod("label_MouseClick", hidden).Invoke(window, new object[] { row("Label"), new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
                 return typeof(DeviceStatusWindow).GetMethod(name, hidden).Invoke(window, new object[] { null, EventArgs.Empty });
             });
 
             DeviceStandIn.OnUiThread(() => { window.AddBatteryLow(new StatusFusion(0, null, null), battery); window.SetFilter(DeviceStatusWindow.Filter.NEW_LOW_BATTERIES); return 0; });
             Assert.Equal(DeviceStatusWindow.StatusAllEnum.LOW_BATTERY, window.StatusAll);
-            Assert.Same(battery, row().GetType().GetField("Event").GetValue(row()));
+            Assert.Same(battery, row("Event"));
 
             choose("reviewed_Click");
             Assert.Equal(DeviceStatusWindow.StatusAllEnum.OK, window.StatusAll);
             // The reviewed row stays listed under "New Low Batteries" until the next redraw.
             Assert.True(System.Threading.Tasks.Task.Run(() => choose("delete_Click")).Wait(10000));
-            Assert.Empty((System.Collections.IList)typeof(DeviceStatusWindow).GetField("events", hidden).GetValue(window));
+            Assert.Empty(rows());
         }
 
         [Fact]
